@@ -345,7 +345,7 @@ namespace EldaTia
         bool checkEditInfo()
         { 
             bool flag = true;
-            if (!this.IsValidEmail(this.editEmail.Text))
+            if (!IsValidEmail(this.editEmail.Text))
             {
                 flag = false;
                 this.editEmail.BorderThickness = new Thickness(1, 1, 1, 1);
@@ -410,7 +410,7 @@ namespace EldaTia
             this.editInfoRegion.Visibility = Visibility.Hidden;
         }
 
-        public bool IsValidEmail(string email)
+        public static bool IsValidEmail(string email)
         {
             Regex emailValid = new Regex(@"^(?(\"")(\"".+?\""@)|(([0-9a-zA-Z]((\.(?!\.))|[-!#\$%&'\*\+/=\?\^`\{\}\|~\w])*)(?<=[0-9a-zA-Z])@))(?(\[)(\[(\d{1,3}\.){3}\d{1,3}\])|(([0-9a-zA-Z][-\w]*[0-9a-zA-Z]\.)+[a-zA-Z]{2,6}))$");
             if (emailValid.Match(email).Success)

@@ -58,39 +58,39 @@ namespace EldaTia
                         ContentPresenter Eles = this.FindVisualChild<ContentPresenter>(containerItem);
                         DataTemplate MyDataTemplate = Eles.ContentTemplate;
                         bool Itemprocess = false;
-                        if (((Driver.DriverItem)this.driverlistbox.Items[i]).status != Driver.DriverStatus.NotInstalled)
+                        if (((Driver.DriverItem)this.driverlistbox.Items[i]).status != Driver.DriverStatus.待更新)
                         {
                             string status = "";
                             switch (((Driver.DriverItem)this.driverlistbox.Items[i]).status)
                             {
-                                case Driver.DriverStatus.NeedReboot:
+                                case Driver.DriverStatus.須重啟:
                                     needReboot++;
                                     status = FindResource("NeedReboot").ToString();
                                     break;
-                                case Driver.DriverStatus.Success:
+                                case Driver.DriverStatus.更新成功:
                                     finished++;
                                     status = FindResource("InstallSuccess").ToString();
                                     break;
-                                case Driver.DriverStatus.Fail:
+                                case Driver.DriverStatus.更新失敗:
                                     fail++;
                                     status = FindResource("InstallFail").ToString();
                                     break;
-                                case Driver.DriverStatus.Cancel:
+                                case Driver.DriverStatus.取消更新:
                                     fail++;
                                     status = FindResource("Cancel").ToString();
                                     break;
-                                case Driver.DriverStatus.Pending:
+                                case Driver.DriverStatus.等待中:
                                     process++;
                                     status = FindResource("Pending").ToString();
                                     Itemprocess = true;
                                     break;
-                                case Driver.DriverStatus.Downloading:
+                                case Driver.DriverStatus.下載中:
                                     process++;
                                     status = FindResource("Downloading").ToString();
                                     Itemprocess = true;
                                     CancelUpdate.IsEnabled = true;
                                     break;
-                                case Driver.DriverStatus.Installing:
+                                case Driver.DriverStatus.安裝中:
                                     process++;
                                     status = FindResource("Installing").ToString();
                                     Itemprocess = true;
@@ -114,7 +114,7 @@ namespace EldaTia
                                 ((Button)MyDataTemplate.FindName("Upgrade", Eles)).Visibility = System.Windows.Visibility.Collapsed;
                             }
                         }
-                        else if (((Driver.DriverItem)this.driverlistbox.Items[i]).status == Driver.DriverStatus.NotInstalled)
+                        else if (((Driver.DriverItem)this.driverlistbox.Items[i]).status == Driver.DriverStatus.待更新)
                         {
                             process++;
                             ((Button)MyDataTemplate.FindName("Upgrade", Eles)).Visibility = System.Windows.Visibility.Visible;
@@ -261,7 +261,7 @@ namespace EldaTia
                 this.RunUpgrade();
                 return;
             }
-            ((Driver.DriverItem)this.driverlistbox.Items[num]).status = Driver.DriverStatus.Pending;
+            ((Driver.DriverItem)this.driverlistbox.Items[num]).status = Driver.DriverStatus.等待中;
         }
         private void RunUpgrade()
         {
@@ -274,13 +274,13 @@ namespace EldaTia
             myContentPresenter = this.FindVisualChild<ContentPresenter>(targetItem);
             myDataTemplate = myContentPresenter.ContentTemplate;
             target = ((Driver.DriverItem)this.targetItem.DataContext);
-            target.status = Driver.DriverStatus.Downloading;
+            target.status = Driver.DriverStatus.下載中;
             string text = Path.Combine(Path.GetTempPath(), GamingWizardSettings.Constant.AppKeyName, "DriverUpdate");
             Directory.CreateDirectory(text);
             string downloadPath = ResolveUnder(text, target.filename);
             if (downloadPath == null)
             {
-                target.status = Driver.DriverStatus.Fail;
+                target.status = Driver.DriverStatus.更新失敗;
                 this.UpgradeQueue.RemoveAt(0);
                 if (this.UpgradeQueue.Count > 0)
                 {
@@ -323,7 +323,7 @@ namespace EldaTia
             ((Label)myDataTemplate.FindName("ProgressLabel", myContentPresenter)).Visibility = System.Windows.Visibility.Visible;
             ((Label)myDataTemplate.FindName("ProgressLabel", myContentPresenter)).Content = (e.ProgressPercentage + "%");
 
-            if (this.myDriverLists.IsPopupClosed)
+            if (myDriverLists.IsPopupClosed)
             {
                 this.UpgradeALLCancel(sender, null);
             }
@@ -333,17 +333,17 @@ namespace EldaTia
             ((Label)myDataTemplate.FindName("ProgressLabel", myContentPresenter)).Visibility = System.Windows.Visibility.Hidden;
             if (!e.Cancelled && e.Error == null)
             {
-                this.target.status = Driver.DriverStatus.Installing;
+                this.target.status = Driver.DriverStatus.安裝中;
                 BackgroundWorker DriverCheckWorker = new BackgroundWorker();
                 DriverCheckWorker.DoWork += new DoWorkEventHandler(this.DriverInstallWorker_DoWork);
                 DriverCheckWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.DriverInstallWorker_RunWorkerCompleted);
                 DriverCheckWorker.RunWorkerAsync();
                 return;
             }
-            target.status = Driver.DriverStatus.Fail;
+            target.status = Driver.DriverStatus.更新失敗;
             if (e.Cancelled)
             {
-                target.status = Driver.DriverStatus.Cancel;
+                target.status = Driver.DriverStatus.取消更新;
             }
             else
             {
@@ -376,7 +376,7 @@ namespace EldaTia
                 string archivePath = ResolveUnder(ExcutePath, target.filename);
                 if (extractDir == null || archivePath == null)
                 {
-                    target.status = Driver.DriverStatus.Fail;
+                    target.status = Driver.DriverStatus.更新失敗;
                     throw new Exception("檔案名稱無效");
                 }
                 try
@@ -404,7 +404,7 @@ namespace EldaTia
             {
                 if (target.device_type == "touchpad" || target.device_type == "software")
                 {
-                    if (target.確認軟體版本() != Driver.DriverStatus.NotExist.ToString())
+                    if (target.確認軟體版本() != Driver.DriverStatus.NoSoftware.ToString())
                     {
                         //已存在軟體 先移除舊版
                         MessageBox.Show("即将移除现有软件后再进行安装");
@@ -427,7 +427,7 @@ namespace EldaTia
                             });
                             target.StatusCode = "0x0008";
                             //需要完成刪除舊驅動程式
-                            target.status = Driver.DriverStatus.NeedReboot;
+                            target.status = Driver.DriverStatus.須重啟;
                             return;
                         }
                         // 是觸控板則停止後續安裝，需要完成重啟才能繼續新版安裝
@@ -436,7 +436,7 @@ namespace EldaTia
                             //自動更新軟體需要在登入檔設定RunOnce項目後重開機
                             Registry registry = new Registry(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce");
                             registry.SetValue(target.id + "", commandPath);
-                            target.status = Driver.DriverStatus.NeedReboot;
+                            target.status = Driver.DriverStatus.須重啟;
                             if (removeResult)
                             {
                                 target.StatusCode = "0x0007";
@@ -452,7 +452,7 @@ namespace EldaTia
                 process.WaitForExit();
                 if (process.ExitCode == 0)
                 {
-                    target.status = Driver.DriverStatus.Success;
+                    target.status = Driver.DriverStatus.更新成功;
                     //安裝成功則清空解壓縮的檔案夾
                     try
                     {
@@ -473,25 +473,25 @@ namespace EldaTia
                 }
                 if (process.ExitCode == 3010 || process.ExitCode == 1 || process.ExitCode == 1603)
                 {
-                    target.status = Driver.DriverStatus.NeedReboot;
+                    target.status = Driver.DriverStatus.須重啟;
                     target.StatusCode = "0x0003";
                     return;
                 }
                 if ((process.ExitCode == 1602 || process.ExitCode == 2))
                 {
-                    target.status = Driver.DriverStatus.Cancel;
+                    target.status = Driver.DriverStatus.取消更新;
                     return;
                 }
                 Registry registry1 = new Registry(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce");
                 registry1.SetValue(target.id + "", commandPath);
-                target.status = Driver.DriverStatus.NeedReboot;
+                target.status = Driver.DriverStatus.須重啟;
                 target.StatusCode = "0x0001";
                 return;
             }
             else
             {
                 //無安裝檔 直接打開檔案夾手動安裝
-                target.status = Driver.DriverStatus.Fail;
+                target.status = Driver.DriverStatus.更新失敗;
                 target.StatusCode = "0x0002";
                 Process.Start("explorer.exe", ExcutePath);
                 throw new Exception("找不到檔案，手動安裝");
@@ -505,12 +505,12 @@ namespace EldaTia
         /// </summary>
         private void DriverInstallWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (target.是否安裝成功() == Driver.DriverStatus.Fail)
+            if (target.是否安裝成功() == Driver.DriverStatus.更新失敗)
             {
                 Process.Start("explorer.exe", ExcutePath);
             }
 
-            if (target.status == Driver.DriverStatus.NeedReboot)
+            if (target.status == Driver.DriverStatus.須重啟)
             {
                 DriverError DriverErrorPage = new DriverError();
                 BasePopup popupBasePage = new BasePopup(500, 280);
@@ -567,12 +567,12 @@ namespace EldaTia
             bool flag = false;
             for (int i = 0; i < this.driverlistbox.Items.Count; i++)
             {
-                if (((Driver.DriverItem)this.driverlistbox.Items[i]).status == Driver.DriverStatus.NotInstalled)
+                if (((Driver.DriverItem)this.driverlistbox.Items[i]).status == Driver.DriverStatus.待更新)
                 {
                     this.UpgradeQueue.Add(i);
                     if (flag)
                     {
-                        ((Driver.DriverItem)this.driverlistbox.Items[i]).status = Driver.DriverStatus.Pending;
+                        ((Driver.DriverItem)this.driverlistbox.Items[i]).status = Driver.DriverStatus.等待中;
                     }
                     flag = true;
                 }
@@ -583,9 +583,9 @@ namespace EldaTia
         {
             for (int i = 0; i < this.driverlistbox.Items.Count; i++)
             {
-                if (((Driver.DriverItem)this.driverlistbox.Items[i]).status == Driver.DriverStatus.Pending)
+                if (((Driver.DriverItem)this.driverlistbox.Items[i]).status == Driver.DriverStatus.等待中)
                 {
-                    ((Driver.DriverItem)this.driverlistbox.Items[i]).status = Driver.DriverStatus.NotInstalled;
+                    ((Driver.DriverItem)this.driverlistbox.Items[i]).status = Driver.DriverStatus.待更新;
                 }
             }
             this.UpgradeQueue.Clear();

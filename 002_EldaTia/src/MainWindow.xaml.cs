@@ -27,7 +27,7 @@ namespace EldaTia
         [DllImport("Shell32.dll")]
         private static extern int SHChangeNotify(int eventId, int flags, IntPtr item1, IntPtr item2);
 
-        public static object thiswindow;
+        public static Window thiswindow;
         private BasePopup LoadingWindow;
         private static MainWindow instance;
         private Thread dataThread;
@@ -36,6 +36,7 @@ namespace EldaTia
         {         
             InitializeComponent();
             instance = this;
+            thiswindow = this;
 
             string[] cmdLineArgs = Environment.GetCommandLineArgs();
             int length = cmdLineArgs.Length;

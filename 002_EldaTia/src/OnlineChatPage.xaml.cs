@@ -324,7 +324,7 @@ namespace EldaTia
                 Library.Driver myDriverLists = new Library.Driver();
                 // The server list is fetched only when the local Driver yields no list. If that
                 // fetch fails, the empty local instance is kept.
-                if (myDriverLists.List == null)
+                if (myDriverLists.AllItems.Count == 0)
                 {
                     try
                     {

@@ -4,7 +4,6 @@ using System.Net.NetworkInformation;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using EldaTia.Library;
 
 namespace EldaTia
 {

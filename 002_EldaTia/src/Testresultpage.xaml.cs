@@ -7,7 +7,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using WizardPage;
+using static EldaTia.WizardPage;
 
 namespace EldaTia
 {

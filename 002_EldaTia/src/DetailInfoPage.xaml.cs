@@ -1,0 +1,28 @@
+using System.Collections.Generic;
+using System.Windows.Controls;
+
+namespace EldaTia
+{
+    /// <summary>The hardware details: the main window's list, then each disk, the OS and the user.</summary>
+    public partial class DetailInfoPage : UserControl
+    {
+        public DetailInfoPage()
+        {
+            InitializeComponent();
+            string[] labels = (string[])FindResource("ComputerInfoArray");
+            List<string> simple = HardwareInfoCollect.Instance.getPCSimpleInfo();
+            List<computerInfo> items = new List<computerInfo>();
+            for (int i = 0; i < labels.Length; i++)
+            {
+                items.Add(new computerInfo { infoKey = labels[i], infoValue = simple[i] });
+            }
+            foreach (List<string> disk in HardwareInfoCollect.Instance.queryHDDInfo())
+            {
+                items.Add(new computerInfo { infoKey = (string)FindResource("DetailInfoDisk"), infoValue = string.Join(" / ", disk) });
+            }
+            items.Add(new computerInfo { infoKey = labels[6], infoValue = HardwareInfoCollect.Instance.getOSName() + " " + HardwareInfoCollect.Instance.getOSArchitecture() });
+            items.Add(new computerInfo { infoKey = (string)FindResource("DetailInfoUser"), infoValue = HardwareInfoCollect.Instance.getUserName() });
+            infoList.ItemsSource = items;
+        }
+    }
+}
