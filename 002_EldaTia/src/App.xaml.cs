@@ -16,8 +16,7 @@ namespace EldaTia
             if (!mutex.WaitOne(TimeSpan.Zero, true))
             {
                 NativeMethods.PostMessage((IntPtr)NativeMethods.HWND_BROADCAST, NativeMethods.WM_SHOWME, IntPtr.Zero, IntPtr.Zero);
-                Current.Shutdown();
-                return;
+                Environment.Exit(0);
             }
             base.OnStartup(e);
         }

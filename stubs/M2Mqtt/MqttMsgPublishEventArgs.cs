@@ -1,0 +1,18 @@
+// Part of the M2Mqtt stand-in: one message the broker published to a subscribed topic.
+using System;
+
+namespace uPLibrary.Networking.M2Mqtt.Messages
+{
+    public class MqttMsgPublishEventArgs : EventArgs
+    {
+        public MqttMsgPublishEventArgs(string topic, byte[] message)
+        {
+            Topic = topic;
+            Message = message;
+        }
+
+        public string Topic { get; private set; }
+
+        public byte[] Message { get; private set; }
+    }
+}
