@@ -21,16 +21,24 @@ namespace EldaTia
 
         public void threadProc()
         {
-            HardwareInfoCollect.Instance.recognizeDevice();
-            if (HardwareInfoCollect.isMULCANDevice)
+            try
             {
-                string model = HardwareInfoCollect.getModel();
-                List<string> info = HardwareInfoCollect.Instance.getPCSimpleInfo();
-                UserDataAPI.Instance.getModelPref(model, info[2], info[3]);
-                if (!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, model + ".png")))
+                HardwareInfoCollect.Instance.recognizeDevice();
+                if (HardwareInfoCollect.isMULCANDevice)
                 {
-                    UserDataAPI.Instance.downloadAndSaveModelImg(model);
+                    string model = HardwareInfoCollect.getModel();
+                    List<string> info = HardwareInfoCollect.Instance.getPCSimpleInfo();
+                    UserDataAPI.Instance.getModelPref(model, info[2], info[3]);
+                    if (!File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, model + ".png")))
+                    {
+                        UserDataAPI.Instance.downloadAndSaveModelImg(model);
+                    }
                 }
+            }
+            catch
+            {
+                // The callback removes the loading popup, so it comes even when collecting failed.
+                // An abort (the window closing) is raised again at the end of this block: no callback.
             }
             collectDone();
         }

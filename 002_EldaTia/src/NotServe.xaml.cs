@@ -3,7 +3,8 @@ using System.Windows.Controls;
 
 namespace EldaTia
 {
-    /// <summary>Shown instead of a service on a device the server does not recognise.</summary>
+    /// <summary>A message with a button that closes its popup: by default, that the server does not
+    /// recognise this device, so the service is not offered.</summary>
     public partial class NotServe : UserControl
     {
         public NotServe()
