@@ -3,7 +3,7 @@ using System.Windows.Controls;
 
 namespace EldaTia
 {
-    /// <summary>The hardware details: the main window's list, then each disk, the OS and the user.</summary>
+    /// <summary>The hardware details: the main window's list but its last row, the OS, then each disk, the OS with its architecture and the user.</summary>
     public partial class DetailInfoPage : UserControl
     {
         public DetailInfoPage()
@@ -12,7 +12,7 @@ namespace EldaTia
             string[] labels = (string[])FindResource("ComputerInfoArray");
             List<string> simple = HardwareInfoCollect.Instance.getPCSimpleInfo();
             List<computerInfo> items = new List<computerInfo>();
-            for (int i = 0; i < labels.Length; i++)
+            for (int i = 0; i < labels.Length - 1; i++)
             {
                 items.Add(new computerInfo { infoKey = labels[i], infoValue = simple[i] });
             }

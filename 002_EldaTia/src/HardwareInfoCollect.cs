@@ -104,11 +104,18 @@ namespace EldaTia
             return query("Win32_OperatingSystem", "OSArchitecture").FirstOrDefault() ?? "";
         }
 
-        /// <summary>One list a disk: model, interface, media type, partitions, size, serial number, firmware, status.</summary>
+        /// <summary>One list a disk: model, interface, media type, partitions, size, serial number, firmware, status; none when WMI fails.</summary>
         public List<List<string>> queryHDDInfo()
         {
-            var searcher = new ManagementObjectSearcher("SELECT " + string.Join(",", DiskFields) + " FROM Win32_DiskDrive");
-            return searcher.Get().Cast<ManagementObject>().Select(disk => DiskFields.Select(x => (disk[x] ?? "").ToString().Trim()).ToList()).ToList();
+            try
+            {
+                var searcher = new ManagementObjectSearcher("SELECT " + string.Join(",", DiskFields) + " FROM Win32_DiskDrive");
+                return searcher.Get().Cast<ManagementObject>().Select(disk => DiskFields.Select(x => (disk[x] ?? "").ToString().Trim()).ToList()).ToList();
+            }
+            catch
+            {
+                return new List<List<string>>();
+            }
         }
 
         /// <summary>The property of every instance of the class that has it; none when WMI fails.</summary>

@@ -581,6 +581,11 @@ namespace EldaTia
                 popup.pageMetaData = other.metaData;
             }
             popup.closeEvent += closePopup;
+            if (dataThread == null)
+            {
+                // A page that replaced the register popup still starts collection when closed.
+                popup.closeEvent += show_hwinfo;
+            }
             popup.openOtherPageEvent += showEventPage;
             PopupGrid.Visibility = Visibility.Visible;
             PopupGrid.Children.Add(popup);

@@ -15,9 +15,6 @@ namespace EldaTia
         public RegisterInfoPage()
         {
             InitializeComponent();
-            nicknameBox.Text = RegUserPrefs.Instance.userNickName;
-            maleRadio.IsChecked = RegUserPrefs.Instance.gender == 0;
-            femaleRadio.IsChecked = RegUserPrefs.Instance.gender == 1;
         }
 
         private void controlLoaded(object sender, RoutedEventArgs e)
@@ -26,6 +23,13 @@ namespace EldaTia
             while (!(baseParent is BasePopup))
             {
                 baseParent = LogicalTreeHelper.GetParent(baseParent);
+            }
+            // Only QQ has given a nickname and gender; userType is set after the page is built.
+            if (RegUserPrefs.Instance.userType == UserType.qq.ToString())
+            {
+                nicknameBox.Text = RegUserPrefs.Instance.userNickName;
+                maleRadio.IsChecked = RegUserPrefs.Instance.gender == 0;
+                femaleRadio.IsChecked = RegUserPrefs.Instance.gender == 1;
             }
         }
 
@@ -40,6 +44,11 @@ namespace EldaTia
             if (passwordBox.Password.Length < 6)
             {
                 showError("PasswordLengthError");
+                return;
+            }
+            if (nicknameBox.Text.Length == 0 || nicknameBox.Text.Length > 24)
+            {
+                showError("NicknameLengthError");
                 return;
             }
             int gender = maleRadio.IsChecked.Value ? 0 : femaleRadio.IsChecked.Value ? 1 : -1;
@@ -58,21 +67,8 @@ namespace EldaTia
             }
             else if (result == 0)
             {
-                // userRegister has stored the new token; the rest of the account comes from the form.
-                RegUserPrefs prefs = RegUserPrefs.Instance;
-                prefs.userEmail = email;
-                prefs.userPassword = passwordBox.Password;
-                prefs.userNickName = nicknameBox.Text;
-                prefs.userRealName = realnameBox.Text;
-                prefs.userPhone = phoneBox.Text;
-                prefs.userAddress = addressBox.Text;
-                prefs.gender = gender;
-                prefs.age = ageCombo.SelectedIndex;
-                prefs.profession = professionCombo.SelectedIndex;
-                prefs.education = educationCombo.SelectedIndex;
-                prefs.salary = salaryCombo.SelectedIndex;
-                prefs.location = locationCombo.SelectedIndex;
-                prefs.Save();
+                // userRegister stores only the token; logging in fills and saves the rest.
+                UserDataAPI.Instance.userLogin(email, passwordBox.Password);
                 MainWindow.Instance.loginEvent();
                 ((BasePopup)baseParent).openOtherPage(new RegisterOverPage(), null, 370, 270, new Dictionary<string, object>() { { "Email", email } });
             }

@@ -30,7 +30,8 @@ namespace EldaTia
             // Stored intervals 7, 30 and 999 map to combo indexes 0, 1 and 2, mirroring
             // combo_SelectionChanged. Any other value leaves nothing selected. Setting
             // SelectedIndex here raises SelectionChanged, which writes the same value back.
-            switch (RegUserPrefs.Instance.CheckInterval)
+            // The value is read from reg, which this page writes, not from the start-up copy.
+            switch (int.Parse(reg.GetValue("CheckInterval", "7").ToString()))
             {
                 case 7:
                     combo.SelectedIndex = 0;
@@ -46,9 +47,9 @@ namespace EldaTia
             }
             try
             {
-                // An empty Run value counts as off. Any failure reading it disables the checkbox
-                // instead.
-                autolaunch.IsChecked = startup.GetValue(Constant.AppKeyName).ToString() == "" ? false : true;
+                // An empty or missing Run value counts as off. Any failure reading it disables
+                // the checkbox instead.
+                autolaunch.IsChecked = (startup.GetValue(Constant.AppKeyName) ?? "").ToString() == "" ? false : true;
             }
             catch
             {
