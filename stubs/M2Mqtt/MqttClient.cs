@@ -1,7 +1,8 @@
 // Stand-in for the M2Mqtt library: a small MQTT 3.1.1 client over TCP with the members Tray.exe
 // calls. Connect sends CONNECT and waits for CONNACK, Subscribe sends SUBSCRIBE, and a background
 // thread reads the broker's packets, acknowledges QoS 1 PUBLISH packets and raises
-// MqttMsgPublishReceived for each one. No TLS and no keep-alive pings (Tray connects with 0).
+// MqttMsgPublishReceived for each one; Disconnect sends DISCONNECT and closes the socket.
+// No TLS and no keep-alive pings (Tray connects with 0).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,6 +19,8 @@ namespace uPLibrary.Networking.M2Mqtt
         public delegate void MqttMsgPublishEventHandler(object sender, MqttMsgPublishEventArgs e);
 
         public event MqttMsgPublishEventHandler MqttMsgPublishReceived;
+
+        public bool IsConnected { get; private set; }
 
         private readonly string host;
         private readonly int port;
@@ -59,8 +62,16 @@ namespace uPLibrary.Networking.M2Mqtt
                 stream.Close();
                 throw new IOException("The broker refused the connection (code " + (connack.Length < 2 ? -1 : connack[1]) + ").");
             }
+            IsConnected = true;
             new Thread(ReadLoop) { IsBackground = true }.Start();
             return connack[1];
+        }
+
+        public void Disconnect()
+        {
+            Send(0xE0, new List<byte>());
+            IsConnected = false;
+            stream.Close();
         }
 
         public ushort Subscribe(string[] topics, byte[] qosLevels)
@@ -97,6 +108,7 @@ namespace uPLibrary.Networking.M2Mqtt
             catch (ObjectDisposedException)
             {
             }
+            IsConnected = false;
         }
 
         private void Publish(byte header, byte[] packet)

@@ -24,6 +24,7 @@ namespace VelveVan
         private Forms.NotifyIcon notifyIcon;
         private Forms.Timer mqttTimer;
         private int times;
+        private MqttClient Mqtt;
         private static string NB_SN ="";
         private static string OTAver = "";
         private string NB_Model = "";
@@ -132,7 +133,11 @@ namespace VelveVan
                 }
                 NB_SN = NB_SN.Replace(" ", "");
                 NB_Model = string.IsNullOrWhiteSpace(NB_Model) ? "Others" : NB_Model;
-                MqttClient Mqtt = new MqttClient(Constant.MqttServer, Constant.MqttServerPort, false, null);
+                if (Mqtt != null && Mqtt.IsConnected)
+                {
+                    Mqtt.Disconnect(); // one session at a time: a new one with the same id would drop it
+                }
+                Mqtt = new MqttClient(Constant.MqttServer, Constant.MqttServerPort, false, null);
                 try
                 {
                     Mqtt.MqttMsgPublishReceived += Mqtt_MqttMsgPublishReceived;
@@ -191,19 +196,20 @@ namespace VelveVan
                         Title.Content = result.Title;
                         if (!string.IsNullOrEmpty(result.Url))
                         {
-                            string parmeters = "DeviceSN=" + NB_SN + "&Model=" + NB_Model + "&UserID=" + UserEmail + "&OTAver=" + OTAver;
+                            string parmeters = "DeviceSN=" + HttpUtility.UrlEncode(NB_SN) + "&Model=" + HttpUtility.UrlEncode(NB_Model) + "&UserID=" + HttpUtility.UrlEncode(UserEmail) + "&OTAver=" + HttpUtility.UrlEncode(OTAver);
                             result.Url = result.Url + (result.Url.Contains("?") ? "&" + parmeters : "?" + parmeters);
                         }
                         switch (result.Type)
                         {
                             case "Message":
                                 Message.Text = result.Message;
+                                UrlBtn.Visibility = Visibility.Collapsed;
+                                Web.Visibility = Visibility.Collapsed;
                                 if (!string.IsNullOrEmpty(result.UrlTitle))
                                 {
                                     UrlBtn.Visibility = Visibility.Visible;
                                     UrlBtn.Content = result.UrlTitle;
                                     UrlBtn.Tag = result.Url;
-                                    Web.Visibility = Visibility.Collapsed;
                                 }
                                 Height = 400;
                                 Show();
@@ -215,12 +221,15 @@ namespace VelveVan
                                 }
                                 break;
                             case "WebFrame":
-                                Message.Text = result.Message;
-                                Web.Navigate(result.Url);
-                                Web.Visibility = Visibility.Visible;
-                                UrlBtn.Visibility = Visibility.Collapsed;
-                                Height = 600;
-                                Show();
+                                if (IsWebUrl(result.Url))
+                                {
+                                    Message.Text = result.Message;
+                                    Web.Navigate(result.Url);
+                                    Web.Visibility = Visibility.Visible;
+                                    UrlBtn.Visibility = Visibility.Collapsed;
+                                    Height = 600;
+                                    Show();
+                                }
                                 break;
                         }
                     }
@@ -242,8 +251,8 @@ namespace VelveVan
                         StartInfo = new ProcessStartInfo(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "vercheck.exe"), "-f"),
                         EnableRaisingEvents = true
                     };
+                    p.Exited += (s, args) => p.Dispose();
                     p.Start();
-                    p.WaitForExit(10000);
                 }
             }
             catch
@@ -335,7 +344,7 @@ namespace VelveVan
 
         private void UrlBtn_Click(object sender, RoutedEventArgs e)
         {
-            string url = UrlBtn.Tag.ToString();
+            string url = UrlBtn.Tag as string;
             if (IsWebUrl(url))
             {
                 Process.Start(url);
