@@ -189,20 +189,20 @@ namespace EldaTia
             {
                 if (!System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable())
                 {
-                    throw new WebException(FindResource("NetworkFail").ToString());
+                    throw new WebException(Dispatcher.Invoke(() => FindResource("NetworkFail")).ToString());
                 }
                 if (e1.Response == null)
                 {
-                    throw new WebException(FindResource("NetworkFail").ToString());
+                    throw new WebException(Dispatcher.Invoke(() => FindResource("NetworkFail")).ToString());
                 }
                 HttpWebResponse cc = e1.Response as HttpWebResponse;
                 if (cc.StatusCode == HttpStatusCode.BadRequest)
                 {
-                    throw new WebException(string.Format(FindResource("NotSupported").ToString(), HardwareInfoCollect.getModel()));
+                    throw new WebException(string.Format(Dispatcher.Invoke(() => FindResource("NotSupported")).ToString(), HardwareInfoCollect.getModel()));
                 }
                 else
                 {
-                    throw new WebException(FindResource("NetworkFail").ToString());
+                    throw new WebException(Dispatcher.Invoke(() => FindResource("NetworkFail")).ToString());
                 }
             }
         }
@@ -369,7 +369,7 @@ namespace EldaTia
         /// 如果下載檔案為zip則解壓縮再進入檔案執行檔
         private void DriverInstallWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            ExcutePath = Path.Combine(Path.GetTempPath(), GamingWizardSettings.Constant.AppKeyName, "DriverUpdate");
+            string downloadDir = ExcutePath = Path.Combine(Path.GetTempPath(), GamingWizardSettings.Constant.AppKeyName, "DriverUpdate");
             if (target.filetype == "zip")
             {
                 string extractDir = ResolveUnder(ExcutePath, target.filename.Split('.')[0]);
@@ -394,7 +394,8 @@ namespace EldaTia
                 }
                 catch
                 {
-
+                    target.status = Driver.DriverStatus.更新失敗;
+                    throw;
                 }
                     
                 ExcutePath = extractDir;
@@ -456,14 +457,14 @@ namespace EldaTia
                     //安裝成功則清空解壓縮的檔案夾
                     try
                     {
-                        Directory.Delete(ResolveUnder(ExcutePath, target.filename.Split('.')[0]), true);
+                        Directory.Delete(ResolveUnder(downloadDir, target.filename.Split('.')[0]), true);
                     }catch
                     {
                         
                     }
                     try
                     {
-                        File.Delete(ResolveUnder(ExcutePath, target.filename));
+                        File.Delete(ResolveUnder(downloadDir, target.filename));
                     }
                     catch
                     {

@@ -94,7 +94,7 @@ namespace EldaTia
                     timer.Tick += (s, args) => {
                         try
                         {
-                            if (this.webb.Source == null)
+                            if (this.webb.Source == null || !this.IsLoaded)
                             {
                                 timer.Stop();
                                 return;
@@ -156,6 +156,14 @@ namespace EldaTia
             };
 
             MyTimer.Start();
+            this.Unloaded += (s, args) =>
+            {
+                MyTimer.Stop();
+                if (CheckClose != null)
+                {
+                    CheckClose.Stop();
+                }
+            };
         }
 
         void WebBrowser_LoadCompleted(object sender, NavigationEventArgs e)
@@ -217,14 +225,15 @@ namespace EldaTia
                 this.Waiting.Visibility = Visibility.Hidden;
 
                 // The query string is URL-encoded twice, so it survives one decoding step intact.
-                // For example, "a b" becomes "a+b" and then "a%2bb".
+                // For example, "a b" becomes "a+b" and then "a%2bb". The access token stays out of
+                // it: the chat service needs no credential of the user.
                 string memo = HttpUtility.UrlEncode(
                                 HttpUtility.UrlEncode(
                                     String.Format(
                                         "userId={0}&name={1}&memo={2}",
                                         HardwareInfoCollect.getModel()
                                         , RegUserPrefs.Instance.userNickName
-                                        , "solrero:" + RegUserPrefs.Instance.userEmail + ":" + HardwareInfoCollect.getSerialNum() + ":" + RegUserPrefs.Instance.userToken
+                                        , "solrero:" + RegUserPrefs.Instance.userEmail + ":" + HardwareInfoCollect.getSerialNum()
                                     )
                                     , Encoding.UTF8
                                 )
@@ -307,7 +316,7 @@ namespace EldaTia
             // panel shows the message.
             if (!NetworkInterface.GetIsNetworkAvailable())
             {
-                throw new WebException(this.FindResource("NetworkFail").ToString());
+                throw new WebException(Dispatcher.Invoke(() => this.FindResource("NetworkFail")).ToString());
             }
 
             using (WebClient client = new WebClient())
@@ -424,18 +433,18 @@ namespace EldaTia
                 {
                     // Only a 401 response clears the stored login and fails the worker. Other web
                     // errors are swallowed, so the chat still opens.
-                    if ((we.Response as System.Net.HttpWebResponse).StatusCode == HttpStatusCode.Unauthorized)
+                    if ((we.Response as System.Net.HttpWebResponse)?.StatusCode == HttpStatusCode.Unauthorized)
                     {
                         try
                         {
                             RegUserPrefs.Instance.clear();
-                            MainWindow.Instance.logoutEvent();
+                            Dispatcher.Invoke(() => MainWindow.Instance.logoutEvent());
                         }
                         catch { }
 
                         // Rethrowing makes RunWorkerCompleted show the Unauthorized text instead
                         // of opening the chat.
-                        throw new WebException(this.FindResource("Unauthorized").ToString());
+                        throw new WebException(Dispatcher.Invoke(() => this.FindResource("Unauthorized")).ToString());
                     }
                 }
             }

@@ -99,9 +99,23 @@ namespace EldaTia
                         }
                     }
                 }
-                catch{ }
+                catch
+                {
+                    if (!timer.IsEnabled) // the login page had answered: fail visibly, not silently
+                    {
+                        ((BasePopup)baseParent).closeBtnClick(null, null);
+                        UserDataAPI.Instance.showError((string)FindResource("UserNotExist"));
+                    }
+                }
             });
             timer.Start();
+            RoutedEventHandler stopTimer = null;
+            stopTimer = (s, args) =>
+            {
+                timer.Stop();
+                Unloaded -= stopTimer;
+            };
+            Unloaded += stopTimer;
         }
     }
 }

@@ -265,6 +265,7 @@ namespace EldaTia
             key.SetValue(ProfessionField, profession);
             key.SetValue(EducationField, education);
             key.SetValue(DriverWaitUpdateField, driverWaitUpdate);
+            key.Close();
         }
 
         /// <summary>
@@ -301,6 +302,7 @@ namespace EldaTia
             key.SetValue(ProfessionField, -1);
             key.SetValue(EducationField, -1);
             key.SetValue(DriverWaitUpdateField, -1);
+            key.Close();
             userEmail = "";
             userNickName = "";
             userRealName = "";

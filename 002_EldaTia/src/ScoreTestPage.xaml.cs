@@ -185,11 +185,18 @@ namespace EldaTia
         }
         /// <summary>
         /// RunWorkerCompleted is raised on the UI thread that started the worker, so controls can
-        /// be touched here. It runs even if the worker threw.
+        /// be touched here. It runs even if the worker threw; then the error is shown instead of
+        /// the result.
         /// </summary>
         private void uploadDone(object sender, RunWorkerCompletedEventArgs e)
         {
             Loading.Visibility = Visibility.Collapsed;
+            if (e.Error != null)
+            {
+                closeWindow();
+                UserDataAPI.Instance.showError(e.Error.Message);
+                return;
+            }
             toResultPage();
         }
     }

@@ -183,7 +183,7 @@ namespace EldaTia
 
         /// <summary>
         /// Column 1 is the P-state, column 4 the load and column 5 the temperature. An empty
-        /// temperature is recorded as -1. The temperature is added to the list before the other
+        /// load or temperature is read as -1. The temperature is added to the list before the other
         /// parses, so the list can hold one entry more than the rows fully checked.
         /// </summary>
         public void parseGpu()
@@ -207,7 +207,7 @@ namespace EldaTia
                 {
                     vgaIndex++;
                     String freq = row[1];
-                    String loading = row[4].Equals("") ? "" : row[4].Replace("%", "");
+                    String loading = row[4].Equals("") ? "-1" : row[4].Replace("%", "");
                     float gpuTemp = row[5].Equals("") ? -1 : float.Parse(row[5]);
                     vgaList.Add(gpuTemp);
                     if (float.Parse(freq) >= 8)
@@ -342,8 +342,8 @@ namespace EldaTia
 
                 }
                 // These keys are written only after every row has parsed. A bad number in any row
-                // skips all of them and the bit decoding below. Every issue getter and JSON
-                // section that reads these keys then gets a missing key and leaves that entry out.
+                // skips all of them and the bit decoding below. The issue getters then skip the
+                // checks on these keys, and each JSON section that reads them leaves that entry out.
                 cpuInfo["CPUStartTemp"] = cpuStartTemp.ToString();
                 cpuInfo["CPUEndTemp"] = cpuEndTemp.ToString();
                 cpuInfo["CPUMaxTemp"] = cpuMaxTemp.ToString();
@@ -416,7 +416,7 @@ namespace EldaTia
                 string currentApp = "";
                 float minFPS = 1000;
                 float maxFPS = -1;
-                float avgFPS = -1;
+                float avgFPS = 0;
 
                 int rows = 0;
 
@@ -431,7 +431,7 @@ namespace EldaTia
                             Newtonsoft.Json.Linq.JObject child1 = new Newtonsoft.Json.Linq.JObject();
                             child1.Add("MinFPS", minFPS.ToString());
                             child1.Add("MaxFPS", maxFPS.ToString());
-                            child1.Add("AvgFPS", (avgFPS / rows).ToString());
+                            child1.Add("AvgFPS", (avgFPS / Math.Max(rows, 1)).ToString());
                             // Add throws if the same app name appears twice. The outer catch then
                             // ends parsing, and the apps recorded so far are kept.
                             fpsInfo.Add(currentApp, child1);
@@ -442,7 +442,7 @@ namespace EldaTia
                         rows = 0;
                         minFPS = 1000;
                         maxFPS = -1;
-                        avgFPS = -1;
+                        avgFPS = 0;
                         continue;
 
                     }
@@ -461,7 +461,7 @@ namespace EldaTia
                     Newtonsoft.Json.Linq.JObject child1 = new Newtonsoft.Json.Linq.JObject();
                     child1.Add("MinFPS", minFPS.ToString());
                     child1.Add("MaxFPS", maxFPS.ToString());
-                    child1.Add("AvgFPS", (avgFPS / rows).ToString());
+                    child1.Add("AvgFPS", (avgFPS / Math.Max(rows, 1)).ToString());
                     fpsInfo.Add(currentApp, child1);
                     currentApp = "";
                 }
@@ -487,8 +487,8 @@ namespace EldaTia
                     float send = row[1].Equals("") ? 0 : float.Parse(row[1].Replace("bytes/sec", ""));
                     float rcv = row[2].Equals("") ? 0 : float.Parse(row[2].Replace("bytes/sec", ""));
                     float loading = row[3].Equals("") ? 0 : float.Parse(row[3].Replace("%", ""));
-                    rcvAvg += send;
-                    sendAvg += rcv;
+                    sendAvg += send;
+                    rcvAvg += rcv;
                     avgLoading += loading;
                     if (maxLoadingLimit < loading)
                     {
@@ -526,9 +526,8 @@ namespace EldaTia
             List<WizardPage.Issue> issues = new List<WizardPage.Issue>();
             try
             {
-                // Each check reads dictionary keys. A missing key throws, and the catch returns
-                // only the issues found before it. The checks after it are skipped, so their order
-                // matters.
+                // The EC keys are missing when EC.csv is missing, empty or has a bad cell; that
+                // check then finds no issue and the checks after it still run.
                 if (Boolean.Parse(cpuInfo["CPUOverload"].ToString())|| Boolean.Parse(vgaInfo["VGAOverload"].ToString()))
                 {
                     //Overload
@@ -541,7 +540,7 @@ namespace EldaTia
                     issues.Add(issue);
                 }
                 //PowerMode
-                if (ecInfo["PowerSource"].Equals("DC"))
+                if (ecInfo.ContainsKey("PowerSource") && ecInfo["PowerSource"].Equals("DC"))
                 {
                     WizardPage.Issue issue = new WizardPage.Issue()
                     {
@@ -552,7 +551,7 @@ namespace EldaTia
 
                 }
 
-                if (ecInfo["SilenceMode"].Equals("PowerSavingOn"))
+                if (ecInfo.ContainsKey("SilenceMode") && ecInfo["SilenceMode"].Equals("PowerSavingOn"))
                 {
                     WizardPage.Issue issue = new WizardPage.Issue()
                     {
@@ -562,7 +561,7 @@ namespace EldaTia
                     issues.Add(issue);
                 }
                 // 降频
-                if (Boolean.Parse(cpuInfo["CPUDownEvent"].ToString()) || Boolean.Parse(vgaInfo["VGADownEvent"].ToString()))
+                if ((cpuInfo.ContainsKey("CPUDownEvent") && Boolean.Parse(cpuInfo["CPUDownEvent"].ToString())) || (vgaInfo.ContainsKey("VGADownEvent") && Boolean.Parse(vgaInfo["VGADownEvent"].ToString())))
                 {
                     WizardPage.Issue issue = new WizardPage.Issue()
                     {
@@ -622,7 +621,7 @@ namespace EldaTia
             try
             {
                 // EC记录TPStatus
-                if (!Boolean.Parse(ecInfo["TPStatus"].ToString()))
+                if (ecInfo.ContainsKey("TPStatus") && !Boolean.Parse(ecInfo["TPStatus"].ToString()))
                 {
                     WizardPage.Issue issue = new WizardPage.Issue()
                     {
@@ -674,7 +673,7 @@ namespace EldaTia
             {
 
                 // EC记录WifiStatus
-                if (!Boolean.Parse(ecInfo["WifiStatus"].ToString()))
+                if (ecInfo.ContainsKey("WifiStatus") && !Boolean.Parse(ecInfo["WifiStatus"].ToString()))
                 {
                     WizardPage.Issue issue = new WizardPage.Issue()
                     {
@@ -840,7 +839,7 @@ namespace EldaTia
                 }
 
                 //PowerMode
-                if (ecInfo["PowerSource"].Equals("DC"))
+                if (ecInfo.ContainsKey("PowerSource") && ecInfo["PowerSource"].Equals("DC"))
                 {
                     WizardPage.Issue issue = new WizardPage.Issue()
                     {
@@ -850,7 +849,7 @@ namespace EldaTia
                     issues.Add(issue);
 
                 }
-                if (ecInfo["SilenceMode"].Equals("PowerSavingOn"))
+                if (ecInfo.ContainsKey("SilenceMode") && ecInfo["SilenceMode"].Equals("PowerSavingOn"))
                 {
                     WizardPage.Issue issue = new WizardPage.Issue()
                     {
@@ -860,7 +859,7 @@ namespace EldaTia
                     issues.Add(issue);
                 }
                 // 降频
-                if (Boolean.Parse(cpuInfo["CPUDownEvent"].ToString()) || Boolean.Parse(vgaInfo["VGADownEvent"].ToString()))
+                if ((cpuInfo.ContainsKey("CPUDownEvent") && Boolean.Parse(cpuInfo["CPUDownEvent"].ToString())) || (vgaInfo.ContainsKey("VGADownEvent") && Boolean.Parse(vgaInfo["VGADownEvent"].ToString())))
                 {
                     WizardPage.Issue issue = new WizardPage.Issue()
                     {
@@ -970,11 +969,13 @@ namespace EldaTia
                 // When the staged files reach 50 MB or more, no zip is written, and the old one
                 // has already been deleted.
                 if(DirSize(new DirectoryInfo(filePath)) < 50 * 1024 * 1024)
+                {
                     // 打包
                     System.IO.Compression.ZipFile.CreateFromDirectory(filePath, zipPath);
-                // The staging folder is removed whether or not the zip was written. Dumps moved
-                // into it then exist only inside Upload.zip, if anywhere.
-                Directory.Delete(filePath, true);
+                    // The staging folder is removed only once the zip holds its files; otherwise
+                    // the dumps stay in it.
+                    Directory.Delete(filePath, true);
+                }
 
             }
             catch(Exception e)

@@ -191,8 +191,8 @@ namespace EldaTia
                             RegUserPrefs.Instance.userID = int.Parse(accessToken["id"]);
                             RegUserPrefs.Instance.userEmail = userEmail;
                             RegUserPrefs.Instance.userPassword = userPassword;
-                            RegUserPrefs.Instance.qqID = accessToken["qq_openid"] == null? "" : accessToken["qq_openid"];
-                            RegUserPrefs.Instance.qqToken = accessToken["qq_token"] == null ? "" : accessToken["qq_token"];
+                            RegUserPrefs.Instance.qqID = !accessToken.ContainsKey("qq_openid") || accessToken["qq_openid"] == null ? "" : accessToken["qq_openid"];
+                            RegUserPrefs.Instance.qqToken = !accessToken.ContainsKey("qq_token") || accessToken["qq_token"] == null ? "" : accessToken["qq_token"];
                         }
 
                         if (!getUserInfo(accessToken["access_token"]))
@@ -217,6 +217,8 @@ namespace EldaTia
             }
             catch (Exception)
             {
+                // A response without the user's id fails the login instead of passing it.
+                result = 1;
             }
 
             return result;
@@ -281,6 +283,8 @@ namespace EldaTia
             }
             catch (Exception)
             {
+                // A response without the user's id fails the login instead of passing it.
+                result = 1;
             }
 
             return result;
@@ -439,7 +443,7 @@ namespace EldaTia
             try
             {
 
-                Uri reqUri = new Uri(string.Format("{0}{1}email={2}", baseUrl, resetUrl, email));
+                Uri reqUri = new Uri(string.Format("{0}{1}email={2}", baseUrl, resetUrl, Uri.EscapeDataString(email)));
 
                 using (var apiClient = new HttpClient())
                 {
@@ -609,7 +613,11 @@ namespace EldaTia
                 using (HttpWebResponse httpResponse = httpRequest.GetResponse() as HttpWebResponse)
                 {
                     //pic download and save
-                    var bitmap = new Bitmap(httpResponse.GetResponseStream());
+                    Bitmap bitmap;
+                    using (var downloaded = new Bitmap(httpResponse.GetResponseStream()))
+                    {
+                        bitmap = new Bitmap(downloaded); // a copy that outlives the response stream
+                    }
                     bitmap.Save(AppDomain.CurrentDomain.BaseDirectory + "\\" + modelName + ".png");
                     return bitmap;
                 }

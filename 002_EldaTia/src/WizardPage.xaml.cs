@@ -70,6 +70,12 @@ namespace EldaTia
             worker.RunWorkerCompleted += (_sender, _e) =>
             {
                 Loading.Visibility = Visibility.Collapsed;
+                if (_e.Error != null)
+                {
+                    ((BasePopup)baseParent).closeBtnClick(null, null);
+                    UserDataAPI.Instance.showError(_e.Error.Message);
+                    return;
+                }
                 ((BasePopup)baseParent).openOtherPage(new TestResultPage(), (string)FindResource("AssistWizard"), 510, 560, (Dictionary<string, object>)_e.Result);
             };
             worker.RunWorkerAsync();
