@@ -18,7 +18,7 @@ namespace Tests
         public LibraryTests()
         {
             ota.Write("drivers.json", @"[{'id':1,'model':'GW-X15','os':'win10','os_type':'x64','driver_data':[
-                {'id':11,'app_guid':'','device_id':'PCI\\VEN_10DE&DEV_2191','device_type':'vga','title':'A Graphics','version':'27.0','url':'http://x/a.zip','filetype':'zip','command':'Setup.exe'},
+                {'id':11,'app_guid':'','device_id':'PCI\\VEN_10DE&DEV_2191','device_type':'vga','title':'A Graphics','version':'27.0','url':'http://x/get?id=11','filetype':'zip','command':'Setup.exe'},
                 {'id':12,'app_guid':'','device_id':'ACPI\\ELAN0501','device_type':'touchpad','title':'B Touchpad','version':'24.0','url':'http://x/b.zip','filetype':'zip','command':'Setup.exe'},
                 {'id':13,'app_guid':'" + guid + @"','device_id':'','device_type':'software','title':'C Center','version':'2.0','url':'http://x/c.exe','filetype':'exe','command':'c.exe'}]}]");
             File.WriteAllText(ota.WmiPath, "[Win32_PnPSignedDriver]\nHardWareID=PCI\\VEN_10DE&DEV_2191&SUBSYS_1\nDeviceID=PCI\\VEN_10DE&DEV_2191&SUBSYS_1\\4&1\nDriverVersion=26.0\nIsSigned=True\n");
@@ -46,6 +46,9 @@ namespace Tests
             Assert.Equal(Driver.DriverStatus.NoHardware.ToString(), driver.AllItems[1].version_system);
             Assert.Equal("1.0", driver.AllItems[2].version_software);
             Assert.Equal(Driver.DriverStatus.待更新, driver.AllItems[0].status);
+            // An address with no file name gets a made-up one, the same on every read.
+            Assert.EndsWith(".zip", driver.AllItems[0].filename);
+            Assert.Equal(driver.AllItems[0].filename, driver.AllItems[0].filename);
         }
 
         [Fact]
@@ -134,6 +137,9 @@ namespace Tests
 
             Assert.True(new Library.Registry(path).Delete());
             Assert.Null(Registry.LocalMachine.OpenSubKey(path));
+
+            Assert.True(new Library.Registry(path, true).Delete());
+            Assert.Null(Registry.LocalMachine.OpenSubKey(path));
         }
 
         [Fact]
@@ -147,6 +153,14 @@ namespace Tests
             Assert.Equal("遊戲本", ini.GetValue("Setup", "Model"));
             Assert.Equal("V_1.2.0", ini.GetValue("Setup", "Version"));
             Assert.Equal("TFTH", ini.GetValue("Setup", "Missing"));
+
+            // No BOM, Windows line endings: a key is looked up in its own section only, by its
+            // whole name.
+            File.WriteAllText(path, "[Setup]\r\nSubModel=Y\r\nName=遊戲本\r\n[Other]\r\nModel=X\r\n", new UTF8Encoding(false));
+            ini = new SetupIni(path);
+            Assert.Equal("遊戲本", ini.GetValue("Setup", "Name"));
+            Assert.Equal("TFTH", ini.GetValue("Setup", "Model"));
+            Assert.Equal("X", ini.GetValue("Other", "Model"));
         }
     }
 }

@@ -25,7 +25,7 @@ namespace Library
             }
             catch
             {
-
+                throw;
             }
             try
             {
@@ -33,7 +33,7 @@ namespace Library
             }
             catch
             {
-
+                throw;
             }
             SHChangeNotify(0x8000000, 0x1000, IntPtr.Zero, IntPtr.Zero);
         }

@@ -64,6 +64,7 @@ namespace Library
         }
         public class DriverItem : DriverBaseData
         {
+            private string randomName;
             public string filename
             {
                 get {
@@ -76,8 +77,12 @@ namespace Library
                         }
                         else
                         {
-                            int i = new Random().Next(100, 500);
-                            return i + "." + this.filetype;
+                            // Drawn once, so every later read names the same saved download.
+                            if (randomName == null)
+                            {
+                                randomName = new Random().Next(100, 500) + "." + this.filetype;
+                            }
+                            return randomName;
                         }
 
                     }
@@ -240,7 +245,7 @@ namespace Library
                         if (!rg.isnull && rg.GetValue("UninstallString") != null)
                         {
                             InstallSource = rg.GetValue("InstallSource") == null ? "" : rg.GetValue("InstallSource").ToString();
-                            QuietUninstallString = rg.GetValue("UninstallString").ToString();
+                            QuietUninstallString = rg.GetValue("QuietUninstallString") != null ? rg.GetValue("QuietUninstallString").ToString() : rg.GetValue("UninstallString").ToString();
                         }
                         else
                         {
@@ -260,13 +265,15 @@ namespace Library
 
                         if (QuietUninstallString[1] == ':')
                         {
-                            startInfo = new ProcessStartInfo(QuietUninstallString) ;
+                            // The program ends at ".exe"; what follows is its argument list.
+                            int exeEnd = QuietUninstallString.ToLower().IndexOf(".exe") + 4;
+                            startInfo = exeEnd > 3 ? new ProcessStartInfo(QuietUninstallString.Substring(0, exeEnd), QuietUninstallString.Substring(exeEnd).Trim()) : new ProcessStartInfo(QuietUninstallString);
                         }
                         else if (QuietUninstallString.ToLower().Contains("msiexec"))
                             startInfo = new System.Diagnostics.ProcessStartInfo("msiexec", "/x" + app_guid);
                         else if (QuietUninstallString.ToLower().Contains("rundll32"))
                         {
-                            string reg = @"""([^""]+[DLL | dll])""";
+                            string reg = @"""([^""]+(DLL|dll))""";
                             Regex regex = new Regex(reg);
                             var s = regex.Match(QuietUninstallString).Groups[0].Value.Replace("\"","");
                             if (File.Exists(s))
@@ -310,8 +317,11 @@ namespace Library
 
             AllItems = AllItems.OrderBy(x => x.title).ToList();
 
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT HardWareID,DeviceID,DriverVersion,IsSigned FROM Win32_PnPSignedDriver");
-            managementList = searcher.Get().Cast<ManagementObject>().ToList();
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT HardWareID,DeviceID,DriverVersion,IsSigned FROM Win32_PnPSignedDriver"))
+            using (ManagementObjectCollection results = searcher.Get())
+            {
+                managementList = results.Cast<ManagementObject>().ToList();
+            }
 
             foreach (DriverItem i in AllItems)
             {
@@ -359,8 +369,11 @@ namespace Library
 
                 AllItems = AllItems.OrderBy(x => x.title).ToList();
 
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT HardWareID,DeviceID,DriverVersion,IsSigned FROM Win32_PnPSignedDriver");
-                managementList = searcher.Get().Cast<ManagementObject>().ToList();
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT HardWareID,DeviceID,DriverVersion,IsSigned FROM Win32_PnPSignedDriver"))
+                using (ManagementObjectCollection results = searcher.Get())
+                {
+                    managementList = results.Cast<ManagementObject>().ToList();
+                }
 
 
 

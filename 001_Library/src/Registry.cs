@@ -23,15 +23,15 @@ namespace Library
 
             if (key == null)
             {
-                hklm.CreateSubKey(path);
+                hklm.CreateSubKey(path).Close();
                 isnullp = true;
+                key = hklm.OpenSubKey(path, true);
             }
-
-            key = hklm.OpenSubKey(path, true);
         }
 
         public Registry(string path, bool force32)
         {
+            this.path = path;
             if (force32)
                 hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
             else

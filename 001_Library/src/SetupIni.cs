@@ -16,7 +16,7 @@ namespace Library
             {
                 using (StreamReader sr = new StreamReader(inipath, GetEncoding(inipath)))
                 {
-                    inistring = sr.ReadToEnd().Split(new string[] { "\n" }, StringSplitOptions.None);
+                    inistring = sr.ReadToEnd().Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
                 }
             }
 
@@ -26,11 +26,11 @@ namespace Library
                     continue;
                 else
                 {
-                    for (int j = i; j < inistring.Length; j++)
+                    for (int j = i + 1; j < inistring.Length && !inistring[j].StartsWith("["); j++)
                     {
-                        if (inistring[j].Contains(Key + "="))
+                        if (inistring[j].StartsWith(Key + "="))
                         {
-                            return inistring[j].Replace(Key + "=", "");
+                            return inistring[j].Substring(Key.Length + 1);
                         }
                     }
                 }
@@ -57,7 +57,16 @@ namespace Library
             if (bom[0] == 0xff && bom[1] == 0xfe) return Encoding.Unicode; //UTF-16LE
             if (bom[0] == 0xfe && bom[1] == 0xff) return Encoding.BigEndianUnicode; //UTF-16BE
             if (bom[0] == 0 && bom[1] == 0 && bom[2] == 0xfe && bom[3] == 0xff) return Encoding.UTF32;
-            return Encoding.ASCII;
+            // No BOM: UTF-8 when the bytes are valid UTF-8 (plain ASCII is), else the ANSI code page.
+            try
+            {
+                new UTF8Encoding(false, true).GetString(File.ReadAllBytes(filename));
+                return Encoding.UTF8;
+            }
+            catch (DecoderFallbackException)
+            {
+                return Encoding.Default;
+            }
         }
     }
 }

@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private static readonly Regex Query = new Regex(@"^\s*SELECT\s+.+?\s+FROM\s+(?<class>\w+)(?:\s+WHERE\s+(?<where>.*?))?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex Condition = new Regex(@"\G\s*(?<prop>\w+)\s*(?<op>=|LIKE)\s*'(?<value>(?:\\.|[^'\\])*)'\s*(?:AND\b|$)", RegexOptions.IgnoreCase);
@@ -19,6 +19,11 @@ namespace System.Management
         public ManagementObjectSearcher(string queryString)
         {
             query = queryString;
+        }
+
+        /// <summary>Nothing to release: the data file is read and closed by Get.</summary>
+        public void Dispose()
+        {
         }
 
         public ManagementObjectCollection Get()
@@ -86,7 +91,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> items;
 
@@ -98,6 +103,10 @@ namespace System.Management
         public IEnumerator GetEnumerator()
         {
             return items.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
         }
     }
 

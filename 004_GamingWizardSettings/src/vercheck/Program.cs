@@ -45,12 +45,16 @@ namespace vercheck
                         // unchanged.
                         AppList AppList = new AppList();
 
-                        Registry.CurrentUser.OpenSubKey(Constant.prefKey, true).
-                            SetValue("NewerVersionExist", AppList.NewerVersionExist.ToString());
+                        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Constant.prefKey, true))
+                        {
+                            key.SetValue("NewerVersionExist", AppList.NewerVersionExist.ToString());
+                        }
                         // The next check is only rescheduled after a successful fetch, so an
                         // offline run retries on the next start.
-                        Registry.CurrentUser.OpenSubKey(Constant.prefKey, true).
-                            SetValue("NextCheckTime", DateTime.Now.AddDays(double.Parse(CheckInterval.ToString())));
+                        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Constant.prefKey, true))
+                        {
+                            key.SetValue("NextCheckTime", DateTime.Now.AddDays(double.Parse(CheckInterval.ToString())));
+                        }
                     }
                 }
             }
@@ -73,8 +77,11 @@ namespace vercheck
                 // The timestamp in rand makes each request URL distinct.
                 var url = string.Format(Constant.otaDomain + "/api/agent/list?os={0}&os_type={1}&rand={2}&myver={3}&sn={4}", os, os_type, DateTime.Now.ToString("yyyyMMddHHmmss"),OTAver,NB_SN);
 
-                var webClient = new WebClient();
-                var rt = webClient.DownloadData(url);
+                byte[] rt;
+                using (var webClient = new WebClient())
+                {
+                    rt = webClient.DownloadData(url);
+                }
                 var responseString = Encoding.UTF8.GetString(rt);
 
                 var jsSerializer = new JavaScriptSerializer();
@@ -98,9 +105,13 @@ namespace vercheck
             {
                 get
                 {
-                    var name = (from x in new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem")
-                           .Get().Cast<ManagementObject>()
+                    object name;
+                    using (var searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem"))
+                    using (var results = searcher.Get())
+                    {
+                        name = (from x in results.Cast<ManagementObject>()
                                 select x.GetPropertyValue("Caption")).FirstOrDefault();
+                    }
                     var win = name != null ? name.ToString() : "Unknown";
                     if (win != null)
                     {
