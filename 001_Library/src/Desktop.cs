@@ -19,22 +19,8 @@ namespace Library
             shortcut.Description = Description;
             shortcut.IconLocation = IconLocation;
             shortcut.TargetPath = FilePath;
-            try
-            {
-                shortcut.Save();
-            }
-            catch
-            {
-                throw;
-            }
-            try
-            {
-                File.Move(CommonDesktopDirectory + "\\" + "EldaTia.lnk", CommonDesktopDirectory + "\\" + ShortCutName + ".lnk");
-            }
-            catch
-            {
-                throw;
-            }
+            shortcut.Save();
+            File.Move(CommonDesktopDirectory + "\\" + "EldaTia.lnk", CommonDesktopDirectory + "\\" + ShortCutName + ".lnk");
             SHChangeNotify(0x8000000, 0x1000, IntPtr.Zero, IntPtr.Zero);
         }
     }

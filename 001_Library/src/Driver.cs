@@ -157,7 +157,7 @@ namespace Library
                     if (device_id != "")
                     {
                         ManagementObjectSearcher searcher = new ManagementObjectSearcher(
-                                String.Format("SELECT DeviceID,DriverVersion FROM Win32_PnPSignedDriver WHERE DeviceID Like '%{0}%' AND IsSigned='True'", device_id.ToString().Replace(@"\",@"\\").Replace("'", @"\'")));
+                                String.Format("SELECT DeviceID,DriverVersion FROM Win32_PnPSignedDriver WHERE DeviceID Like '%{0}%' AND IsSigned='True'", device_id.Replace(@"\",@"\\").Replace("'", @"\'")));
                         ManagementObject obj = searcher.Get().Cast<ManagementObject>().First();
                         version_system = obj["DriverVersion"].ToString();
                         if (version == version_system)
@@ -307,7 +307,7 @@ namespace Library
             AllItems = new List<DriverItem>();
 
             byte[] myDataBuffer = myWebClient.DownloadData(url);
-            string data = Encoding.UTF8.GetString(myDataBuffer); ;
+            string data = Encoding.UTF8.GetString(myDataBuffer);
             var driver_data = new JavaScriptSerializer().Deserialize<RootObject>(data).driver_data;
 
             foreach(DriverBaseData i in driver_data)
@@ -420,8 +420,8 @@ namespace Library
 
                 using (FileStream fs = File.OpenWrite(tempDownloadFilename))
                 {
-                    Byte[] title = new UTF8Encoding(true).GetBytes(data);
-                    fs.Write(title, 0, title.Length);
+                    Byte[] bytes = new UTF8Encoding(true).GetBytes(data);
+                    fs.Write(bytes, 0, bytes.Length);
                 }
                 return true;
 
@@ -494,8 +494,7 @@ namespace Library
         }
         public List<DriverItem> NeedUpgradeItems()
         {
-            var rtn = AllItems.Where(x => x.need_upgrade).ToList();
-            return rtn;
+            return AllItems.Where(x => x.need_upgrade).ToList();
         }
     }
 }

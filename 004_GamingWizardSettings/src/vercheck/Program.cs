@@ -43,11 +43,11 @@ namespace vercheck
                         // The constructor does the network call and parsing, so any download or
                         // JSON failure lands in the outer catch and the next check time stays
                         // unchanged.
-                        AppList AppList = new AppList();
+                        AppList appList = new AppList();
 
                         using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Constant.prefKey, true))
                         {
-                            key.SetValue("NewerVersionExist", AppList.NewerVersionExist.ToString());
+                            key.SetValue("NewerVersionExist", appList.NewerVersionExist.ToString());
                         }
                         // The next check is only rescheduled after a successful fetch, so an
                         // offline run retries on the next start.
@@ -85,8 +85,7 @@ namespace vercheck
                 var responseString = Encoding.UTF8.GetString(rt);
 
                 var jsSerializer = new JavaScriptSerializer();
-                var Message = jsSerializer.Deserialize<Item>(responseString);
-                List = Message;
+                List = jsSerializer.Deserialize<Item>(responseString);
             }
 
             public static string os_type
@@ -94,10 +93,9 @@ namespace vercheck
                 get
                 {
                     //#Correctly detect 64-bit regardless of platform.
-                    var os = 8 == IntPtr.Size
+                    return 8 == IntPtr.Size
                            || !String.IsNullOrEmpty(Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432"))
                         ? "x64" : "x86";
-                    return os;
                 }
             }
 
@@ -117,11 +115,11 @@ namespace vercheck
                     {
                         // "10" is tested first because a caption with "10" may also hold "7" or
                         // "8"; captions with none of these give "unknow".
-                        if (win.ToString().Contains("10"))
+                        if (win.Contains("10"))
                             return "win10";
-                        if (win.ToString().Contains("7"))
+                        if (win.Contains("7"))
                             return "win7";
-                        if (win.ToString().Contains("8"))
+                        if (win.Contains("8"))
                             return "win8";
                         return "unknow";
                     }
@@ -144,14 +142,14 @@ namespace vercheck
 
                         // Only the part after the first underscore is compared, e.g. "V_1.2.3"
                         // gives "001002003".
-                        string[] _new_ver = myver.Split('_')[1].Split('.');
-                        foreach (string tmp in _new_ver)
+                        string[] _myver_fields = myver.Split('_')[1].Split('.');
+                        foreach (string tmp in _myver_fields)
                         {
                             _myver += tmp.PadLeft(3, '0');
                         }
 
-                        string[] _cur_ver = online.Split('_')[1].Split('.');
-                        foreach (string tmp in _cur_ver)
+                        string[] _online_fields = online.Split('_')[1].Split('.');
+                        foreach (string tmp in _online_fields)
                         {
                             _online += tmp.PadLeft(3, '0');
                         }
