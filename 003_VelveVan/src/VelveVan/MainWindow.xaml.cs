@@ -170,7 +170,7 @@ namespace VelveVan
                     {
                         if (reg != null)
                         {
-                            int YourTimestamp = reg.GetValue("Timestamp") == null ? 0 : Convert.ToInt32(reg.GetValue("Timestamp"));
+                            int storedTimestamp = reg.GetValue("Timestamp") == null ? 0 : Convert.ToInt32(reg.GetValue("Timestamp"));
                             if (result.Timestamp == "perfectclear")
                             {
                                 reg.SetValue("Timestamp", 0);
@@ -181,8 +181,8 @@ namespace VelveVan
                                 IsNewMessage = int.TryParse(result.Timestamp, out msgTimestamp);
                                 if (IsNewMessage)
                                 {
-                                    IsNewMessage = (msgTimestamp == -1 || msgTimestamp > YourTimestamp);
-                                    if (msgTimestamp > YourTimestamp)
+                                    IsNewMessage = (msgTimestamp == -1 || msgTimestamp > storedTimestamp);
+                                    if (msgTimestamp > storedTimestamp)
                                     {
                                         reg.SetValue("Timestamp", result.Timestamp);
                                     }
@@ -196,8 +196,8 @@ namespace VelveVan
                         Title.Content = result.Title;
                         if (!string.IsNullOrEmpty(result.Url))
                         {
-                            string parmeters = "DeviceSN=" + HttpUtility.UrlEncode(NB_SN) + "&Model=" + HttpUtility.UrlEncode(NB_Model) + "&UserID=" + HttpUtility.UrlEncode(UserEmail) + "&OTAver=" + HttpUtility.UrlEncode(OTAver);
-                            result.Url = result.Url + (result.Url.Contains("?") ? "&" + parmeters : "?" + parmeters);
+                            string parameters = "DeviceSN=" + HttpUtility.UrlEncode(NB_SN) + "&Model=" + HttpUtility.UrlEncode(NB_Model) + "&UserID=" + HttpUtility.UrlEncode(UserEmail) + "&OTAver=" + HttpUtility.UrlEncode(OTAver);
+                            result.Url = result.Url + (result.Url.Contains("?") ? "&" + parameters : "?" + parameters);
                         }
                         switch (result.Type)
                         {
@@ -288,10 +288,10 @@ namespace VelveVan
         {
             try
             {
-                Process[] myod = Process.GetProcessesByName(Constant.AppKeyName);
-                foreach (Process d in myod)
+                Process[] processes = Process.GetProcessesByName(Constant.AppKeyName);
+                foreach (Process process in processes)
                 {
-                    d.Kill();
+                    process.Kill();
                 }
             }
             catch
