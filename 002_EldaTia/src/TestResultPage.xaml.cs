@@ -109,7 +109,7 @@ namespace EldaTia
                     // the enum name string.
                     Visibility subVisiable = iss.type.Equals(IssueType.Normal.ToString()) ? Visibility.Collapsed : Visibility.Visible;
                     issueItemsTmp.Add(new IssueItem() {
-                        index = string.Format("{0}.", (i + 1).ToString()),
+                        index = string.Format("{0}.", i + 1),
                         issueDesc = iss.issueDesc,
                         subLineVisiable = subVisiable,
                         issueDetail = iss.issueDetail
@@ -133,7 +133,7 @@ namespace EldaTia
                     Visibility subVisiable = iss.type.Equals(IssueType.Normal.ToString()) ? Visibility.Collapsed : Visibility.Visible;
                     issueItemsTmp.Add(new IssueItem()
                     {
-                        index = string.Format("{0}.", (i + 1).ToString()),
+                        index = string.Format("{0}.", i + 1),
                         issueDesc = iss.issueDesc,
                         subLineVisiable = subVisiable,
                         issueDetail = iss.issueDetail
