@@ -38,12 +38,10 @@ namespace EldaTia
             instance = this;
             thiswindow = this;
 
-            string[] cmdLineArgs = Environment.GetCommandLineArgs();
-            int length = cmdLineArgs.Length;
-            string[] args = Environment.GetCommandLineArgs().ToArray();
+            string[] args = Environment.GetCommandLineArgs();
             // "register" as the first argument opens the login page instead of starting hardware
             // collection; collection starts later through show_hwinfo, once that popup is closed.
-            if (length > 1 && args[1] == "register")
+            if (args.Length > 1 && args[1] == "register")
             {
                 showRegisterPage();
             }
@@ -52,8 +50,8 @@ namespace EldaTia
                 showLoadingPage();
                 // Collection runs on its own thread so the window can show the loading popup
                 // meanwhile; collectThreadDone is called when it finishes.
-                DataCollectThread go = new DataCollectThread(new CollectDoneCb(collectThreadDone));
-                dataThread = new Thread(go.threadProc);
+                DataCollectThread collector = new DataCollectThread(new CollectDoneCb(collectThreadDone));
+                dataThread = new Thread(collector.threadProc);
                 dataThread.Start();
             }
 
@@ -176,7 +174,7 @@ namespace EldaTia
                 // no process of that name runs.
                 if(Process.GetProcessesByName("Tray").Count() == 0)
                 {
-                    Process process = Process.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tray.exe"));
+                    Process.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tray.exe"));
                 }
             }
             catch { }
@@ -236,25 +234,25 @@ namespace EldaTia
 
             if (RegUserPrefs.Instance.NextCheckTimeExpire)
             {
-                BackgroundWorker fetch_time_caller_background = new BackgroundWorker();
-                fetch_time_caller_background.DoWork += (sender, e) =>
+                BackgroundWorker vercheckWorker = new BackgroundWorker();
+                vercheckWorker.DoWork += (sender, e) =>
                 {
                     try
                     {
-                        Process fr_this_app_ver_info = new Process();
-                        fr_this_app_ver_info.StartInfo = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "vercheck.exe"), "-f");
-                        fr_this_app_ver_info.EnableRaisingEvents = true;
+                        Process vercheck = new Process();
+                        vercheck.StartInfo = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "vercheck.exe"), "-f");
+                        vercheck.EnableRaisingEvents = true;
 
                         //set max wait to 10s
 
-                        fr_this_app_ver_info.Start();
+                        vercheck.Start();
                         // WaitForExit returns after at most 10 s even if vercheck.exe is still
                         // running; the flag is then read with whatever it holds at that point.
-                        fr_this_app_ver_info.WaitForExit(10000);
+                        vercheck.WaitForExit(10000);
                     }
                     catch { }
                 };
-                fetch_time_caller_background.RunWorkerCompleted += (sender, e) =>
+                vercheckWorker.RunWorkerCompleted += (sender, e) =>
                 {
                     // Read again after the external check, on the UI thread, so a newer version
                     // found by that check opens the update page.
@@ -264,7 +262,7 @@ namespace EldaTia
                     }
                 };
 
-                fetch_time_caller_background.RunWorkerAsync();
+                vercheckWorker.RunWorkerAsync();
             }
         }
 
@@ -273,68 +271,68 @@ namespace EldaTia
             if (HardwareInfoCollect.isMULCANDevice)
             {
                 DriverCheckPage driverPage = new DriverCheckPage();
-                BasePopup go = new BasePopup(840, 520);
-                go.closeEvent += closePopup;
+                BasePopup popup = new BasePopup(840, 520);
+                popup.closeEvent += closePopup;
                 // Close handlers run in the order added: closePopup clears the grid, then the hint
                 // is refreshed from the count the driver page may have changed.
-                go.closeEvent += ((s, args) =>
+                popup.closeEvent += ((s, args) =>
                 {
                     waitUpdateHint.Text = RegUserPrefs.Instance.driverWaitUpdate > 0 ? String.Format((string)FindResource("WaitUpdateString"), RegUserPrefs.Instance.driverWaitUpdate) : "";
                 });
-                go.closeEvent += ((s, args) =>
+                popup.closeEvent += ((s, args) =>
                 {
                     myDriverLists.IsPopupClosed = true;
                 });
-                go.setTitle((string)FindResource("DriverCheckTitle"));
-                go.addContentPage(driverPage);
+                popup.setTitle((string)FindResource("DriverCheckTitle"));
+                popup.addContentPage(driverPage);
                 PopupGrid.Visibility = Visibility.Visible;
-                PopupGrid.Children.Add(go);
+                PopupGrid.Children.Add(popup);
                 // Set after the popup is added; the close handler above sets it back to true.
                 myDriverLists.IsPopupClosed = false;
             }
             else
             {
-                NotServe go_notserve = new NotServe();
-                BasePopup go_notserve2 = new BasePopup(480, 340);
-                go_notserve2.setTitle((string)FindResource("DriverCheckTitle"));
-                go_notserve2.closeEvent += closePopup;
-                go_notserve2.addContentPage(go_notserve);
+                NotServe page = new NotServe();
+                BasePopup popup = new BasePopup(480, 340);
+                popup.setTitle((string)FindResource("DriverCheckTitle"));
+                popup.closeEvent += closePopup;
+                popup.addContentPage(page);
                 PopupGrid.Visibility = Visibility.Visible;
-                PopupGrid.Children.Add(go_notserve2);
+                PopupGrid.Children.Add(popup);
             }
         }
 
         private void showDetailInfo(object sender, RoutedEventArgs e)
         {
-            BasePopup go = new BasePopup(840, 520);
+            BasePopup popup = new BasePopup(840, 520);
             DetailInfoPage content = new DetailInfoPage();
-            go.closeEvent += closePopup;
-            go.setTitle((string)FindResource("HDInfoTitle"));
-            go.addContentPage(content);
+            popup.closeEvent += closePopup;
+            popup.setTitle((string)FindResource("HDInfoTitle"));
+            popup.addContentPage(content);
             PopupGrid.Visibility = Visibility.Visible;
-            PopupGrid.Children.Add(go);
+            PopupGrid.Children.Add(popup);
         }
 
         private void showLoginPage(object sender, RoutedEventArgs e)
         {
-            BasePopup go = new BasePopup(370, 470);
+            BasePopup popup = new BasePopup(370, 470);
             LoginPage content = new LoginPage();
-            go.closeEvent += closePopup;
-            go.openOtherPageEvent += showEventPage;
-            go.addContentPage(content);
+            popup.closeEvent += closePopup;
+            popup.openOtherPageEvent += showEventPage;
+            popup.addContentPage(content);
             PopupGrid.Visibility = Visibility.Visible;
-            PopupGrid.Children.Add(go);
+            PopupGrid.Children.Add(popup);
         }
 
         private void showSettingPage(object sender, RoutedEventArgs e)
         {
             SettingPage content = new SettingPage();
-            BasePopup go_setting = new BasePopup(480, 340);
-            go_setting.closeEvent += closePopup;
-            go_setting.setTitle((string)FindResource("SettngTitle"));
-            go_setting.addContentPage(content);
+            BasePopup popup = new BasePopup(480, 340);
+            popup.closeEvent += closePopup;
+            popup.setTitle((string)FindResource("SettngTitle"));
+            popup.addContentPage(content);
             PopupGrid.Visibility = Visibility.Visible;
-            PopupGrid.Children.Add(go_setting);
+            PopupGrid.Children.Add(popup);
         }
 
         private void showChatPage(object sender, MouseButtonEventArgs e)
@@ -357,36 +355,36 @@ namespace EldaTia
             }
             else
             {
-                NotServe go_notserve = new NotServe();
-                BasePopup go_notserve2 = new BasePopup(480, 340);
-                go_notserve2.setTitle((string)FindResource("OnlineService"));
-                go_notserve2.closeEvent += closePopup;
-                go_notserve2.addContentPage(go_notserve);
+                NotServe page = new NotServe();
+                BasePopup popup = new BasePopup(480, 340);
+                popup.setTitle((string)FindResource("OnlineService"));
+                popup.closeEvent += closePopup;
+                popup.addContentPage(page);
                 PopupGrid.Visibility = Visibility.Visible;
-                PopupGrid.Children.Add(go_notserve2);
+                PopupGrid.Children.Add(popup);
             }
         }
 
         private void showUpdatePage()
         {
             UpdatePage content = new UpdatePage();
-            BasePopup go_update = new BasePopup(450, 250);
-            go_update.closeEvent += closePopup;
-            go_update.setTitle((string)FindResource("UpdateTitle"));
-            go_update.addContentPage(content);
+            BasePopup popup = new BasePopup(450, 250);
+            popup.closeEvent += closePopup;
+            popup.setTitle((string)FindResource("UpdateTitle"));
+            popup.addContentPage(content);
             PopupGrid.Visibility = Visibility.Visible;
-            PopupGrid.Children.Add(go_update);
+            PopupGrid.Children.Add(popup);
         }
 
         private void showAccountMangePage(object sender, MouseButtonEventArgs e)
         {
             AccountMangement content = new AccountMangement();
-            BasePopup go = new BasePopup(840, 630);
-            go.closeEvent += closePopup;
-            go.setTitle((string)FindResource("AccountManagement"));
-            go.addContentPage(content);
+            BasePopup popup = new BasePopup(840, 630);
+            popup.closeEvent += closePopup;
+            popup.setTitle((string)FindResource("AccountManagement"));
+            popup.addContentPage(content);
             PopupGrid.Visibility = Visibility.Visible;
-            PopupGrid.Children.Add(go);
+            PopupGrid.Children.Add(popup);
         }
 
         private void showFAQPage(object sender, MouseButtonEventArgs e)
@@ -436,24 +434,24 @@ namespace EldaTia
                 }
                 else
                 {
-                    NotServe go_notserve = new NotServe();
-                    BasePopup go_notserve2 = new BasePopup(480, 340);
-                    go_notserve2.setTitle((string)FindResource("AssistWizard"));
-                    go_notserve2.closeEvent += closePopup;
-                    go_notserve2.addContentPage(go_notserve);
+                    NotServe page = new NotServe();
+                    BasePopup popup = new BasePopup(480, 340);
+                    popup.setTitle((string)FindResource("AssistWizard"));
+                    popup.closeEvent += closePopup;
+                    popup.addContentPage(page);
                     PopupGrid.Visibility = Visibility.Visible;
-                    PopupGrid.Children.Add(go_notserve2);
+                    PopupGrid.Children.Add(popup);
                 }
             }
             else
             {
-                NotServe_Desktop go_notserve = new NotServe_Desktop();
-                BasePopup go_notserve2 = new BasePopup(480, 340);
-                go_notserve2.setTitle((string)FindResource("AssistWizard"));
-                go_notserve2.closeEvent += closePopup;
-                go_notserve2.addContentPage(go_notserve);
+                NotServe_Desktop page = new NotServe_Desktop();
+                BasePopup popup = new BasePopup(480, 340);
+                popup.setTitle((string)FindResource("AssistWizard"));
+                popup.closeEvent += closePopup;
+                popup.addContentPage(page);
                 PopupGrid.Visibility = Visibility.Visible;
-                PopupGrid.Children.Add(go_notserve2);
+                PopupGrid.Children.Add(popup);
             }
         }
 
@@ -510,8 +508,8 @@ namespace EldaTia
                 infoValue = ""
             });
             infoList.ItemsSource = infoArray;
-            DataCollectThread go = new DataCollectThread(new CollectDoneCb(collectThreadDone));
-            dataThread = new Thread(go.threadProc);
+            DataCollectThread collector = new DataCollectThread(new CollectDoneCb(collectThreadDone));
+            dataThread = new Thread(collector.threadProc);
             dataThread.Start();
         }
 
