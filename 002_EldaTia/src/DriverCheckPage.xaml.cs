@@ -45,7 +45,7 @@ namespace EldaTia
             //update the status of every item each time the timer ticks
             dispatcherTimer.Tick += new EventHandler((s, args) =>
             {
-                int process = 0;
+                int unfinished = 0;
                 int finished = 0;
                 int fail = 0;
                 int needReboot = 0;
@@ -55,9 +55,9 @@ namespace EldaTia
                     {
                         //find the listItem
                         ListBoxItem containerItem = (ListBoxItem)driverlistbox.ItemContainerGenerator.ContainerFromIndex(i);
-                        ContentPresenter Eles = this.FindVisualChild<ContentPresenter>(containerItem);
-                        DataTemplate MyDataTemplate = Eles.ContentTemplate;
-                        bool Itemprocess = false;
+                        ContentPresenter presenter = this.FindVisualChild<ContentPresenter>(containerItem);
+                        DataTemplate template = presenter.ContentTemplate;
+                        bool itemInProgress = false;
                         if (((Driver.DriverItem)this.driverlistbox.Items[i]).status != Driver.DriverStatus.待更新)
                         {
                             string status = "";
@@ -80,20 +80,20 @@ namespace EldaTia
                                     status = FindResource("Cancel").ToString();
                                     break;
                                 case Driver.DriverStatus.等待中:
-                                    process++;
+                                    unfinished++;
                                     status = FindResource("Pending").ToString();
-                                    Itemprocess = true;
+                                    itemInProgress = true;
                                     break;
                                 case Driver.DriverStatus.下載中:
-                                    process++;
+                                    unfinished++;
                                     status = FindResource("Downloading").ToString();
-                                    Itemprocess = true;
+                                    itemInProgress = true;
                                     CancelUpdate.IsEnabled = true;
                                     break;
                                 case Driver.DriverStatus.安裝中:
-                                    process++;
+                                    unfinished++;
                                     status = FindResource("Installing").ToString();
-                                    Itemprocess = true;
+                                    itemInProgress = true;
                                     CancelUpdate.IsEnabled = false;
                                     break;
                                 default:
@@ -102,34 +102,34 @@ namespace EldaTia
                             if (!string.IsNullOrEmpty(((Driver.DriverItem)driverlistbox.Items[i])
                                 .StatusCode))
                             {
-                                ((Label)MyDataTemplate.FindName("StatusCode", Eles)).Visibility = System.Windows.Visibility.Visible;
-                                ((Label)MyDataTemplate.FindName("StatusCode", Eles)).Content = ("状态码:" +  ((Driver.DriverItem)driverlistbox.Items[i])
+                                ((Label)template.FindName("StatusCode", presenter)).Visibility = System.Windows.Visibility.Visible;
+                                ((Label)template.FindName("StatusCode", presenter)).Content = ("状态码:" +  ((Driver.DriverItem)driverlistbox.Items[i])
                                     .StatusCode);
                             }
                             if (status != "")
                             {
-                                var label = ((Label)MyDataTemplate.FindName("Status", Eles));
-                                ((Label)MyDataTemplate.FindName("Status", Eles)).Content = status;
-                                ((Label)MyDataTemplate.FindName("Status", Eles)).Visibility = System.Windows.Visibility.Visible;
-                                ((Button)MyDataTemplate.FindName("Upgrade", Eles)).Visibility = System.Windows.Visibility.Collapsed;
+                                var label = ((Label)template.FindName("Status", presenter));
+                                label.Content = status;
+                                label.Visibility = System.Windows.Visibility.Visible;
+                                ((Button)template.FindName("Upgrade", presenter)).Visibility = System.Windows.Visibility.Collapsed;
                             }
                         }
                         else if (((Driver.DriverItem)this.driverlistbox.Items[i]).status == Driver.DriverStatus.待更新)
                         {
-                            process++;
-                            ((Button)MyDataTemplate.FindName("Upgrade", Eles)).Visibility = System.Windows.Visibility.Visible;
-                            ((Label)MyDataTemplate.FindName("Status", Eles)).Visibility = System.Windows.Visibility.Collapsed;
+                            unfinished++;
+                            ((Button)template.FindName("Upgrade", presenter)).Visibility = System.Windows.Visibility.Visible;
+                            ((Label)template.FindName("Status", presenter)).Visibility = System.Windows.Visibility.Collapsed;
                         }
                         //自動更新筆數
                         RegUserPrefs.Instance.driverWaitUpdate = driverlistbox.Items.Count - finished;
                         RebootCount.Content = needReboot;
                         FailCount.Content = fail;
                         SuccessCount.Content = finished;
-                        if (process == 0)
+                        if (unfinished == 0)
                         {
                             this.SwitchTopGrid(this.UpgradeOKTopGrid);
                         }
-                        if (Itemprocess)
+                        if (itemInProgress)
                         {
                             this.SwitchTopGrid(this.UpgradingTopGrid);
                         }
@@ -195,8 +195,8 @@ namespace EldaTia
                 {
                     throw new WebException(Dispatcher.Invoke(() => FindResource("NetworkFail")).ToString());
                 }
-                HttpWebResponse cc = e1.Response as HttpWebResponse;
-                if (cc.StatusCode == HttpStatusCode.BadRequest)
+                HttpWebResponse response = e1.Response as HttpWebResponse;
+                if (response.StatusCode == HttpStatusCode.BadRequest)
                 {
                     throw new WebException(string.Format(Dispatcher.Invoke(() => FindResource("NotSupported")).ToString(), HardwareInfoCollect.getModel()));
                 }
@@ -233,11 +233,11 @@ namespace EldaTia
             }
             if (e.Error != null)
             {
-                lb.Content = (e.Error.Message);
+                errorLabel.Content = (e.Error.Message);
             }
             else
             {
-                lb.Content = ("ERROR");
+                errorLabel.Content = ("ERROR");
             }
             warning.Visibility = System.Windows.Visibility.Visible;
             spin.Visibility = System.Windows.Visibility.Collapsed;
@@ -275,9 +275,9 @@ namespace EldaTia
             myDataTemplate = myContentPresenter.ContentTemplate;
             target = ((Driver.DriverItem)this.targetItem.DataContext);
             target.status = Driver.DriverStatus.下載中;
-            string text = Path.Combine(Path.GetTempPath(), GamingWizardSettings.Constant.AppKeyName, "DriverUpdate");
-            Directory.CreateDirectory(text);
-            string downloadPath = ResolveUnder(text, target.filename);
+            string downloadDir = Path.Combine(Path.GetTempPath(), GamingWizardSettings.Constant.AppKeyName, "DriverUpdate");
+            Directory.CreateDirectory(downloadDir);
+            string downloadPath = ResolveUnder(downloadDir, target.filename);
             if (downloadPath == null)
             {
                 target.status = Driver.DriverStatus.更新失敗;
@@ -334,10 +334,10 @@ namespace EldaTia
             if (!e.Cancelled && e.Error == null)
             {
                 this.target.status = Driver.DriverStatus.安裝中;
-                BackgroundWorker DriverCheckWorker = new BackgroundWorker();
-                DriverCheckWorker.DoWork += new DoWorkEventHandler(this.DriverInstallWorker_DoWork);
-                DriverCheckWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.DriverInstallWorker_RunWorkerCompleted);
-                DriverCheckWorker.RunWorkerAsync();
+                BackgroundWorker DriverInstallWorker = new BackgroundWorker();
+                DriverInstallWorker.DoWork += new DoWorkEventHandler(this.DriverInstallWorker_DoWork);
+                DriverInstallWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.DriverInstallWorker_RunWorkerCompleted);
+                DriverInstallWorker.RunWorkerAsync();
                 return;
             }
             target.status = Driver.DriverStatus.更新失敗;
@@ -565,17 +565,17 @@ namespace EldaTia
         }
         private void UpgradeALL(object sender, RoutedEventArgs e)
         {
-            bool flag = false;
+            bool queuedOne = false;
             for (int i = 0; i < this.driverlistbox.Items.Count; i++)
             {
                 if (((Driver.DriverItem)this.driverlistbox.Items[i]).status == Driver.DriverStatus.待更新)
                 {
                     this.UpgradeQueue.Add(i);
-                    if (flag)
+                    if (queuedOne)
                     {
                         ((Driver.DriverItem)this.driverlistbox.Items[i]).status = Driver.DriverStatus.等待中;
                     }
-                    flag = true;
+                    queuedOne = true;
                 }
             }
             this.RunUpgrade();
