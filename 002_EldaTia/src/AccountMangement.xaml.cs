@@ -24,7 +24,7 @@ namespace EldaTia
             }
             else
             {
-                this.serialBlock.Text = HardwareInfoCollect.Instance.getPCSimpleInfo()[1];
+                this.serialBlock.Text = serial;
                 if (serialBlock.Text.CompareTo("") == 0)
                 {
                     this.serialBlock.Text = (string)this.FindResource("RecognizeFail");
@@ -288,8 +288,8 @@ namespace EldaTia
                 this.editAddress.Text = RegUserPrefs.Instance.userAddress;
 
                 int gender = RegUserPrefs.Instance.gender;
-                this.maleRadio.IsChecked = (gender == 0 ? true : false);
-                this.femaleRadio.IsChecked = (gender == 1 ? true : false);
+                this.maleRadio.IsChecked = gender == 0;
+                this.femaleRadio.IsChecked = gender == 1;
                 this.salaryCombo.SelectedIndex = RegUserPrefs.Instance.salary;
                 this.locationCombo.SelectedIndex = RegUserPrefs.Instance.location;
                 this.ageCombo.SelectedIndex = RegUserPrefs.Instance.age;
@@ -439,15 +439,15 @@ namespace EldaTia
             qqLoginPage.Margin = new System.Windows.Thickness(2.0, 40.0, 2.0, 0.0);
             qqLoginPage.setIsBind(true);
             qqLoginPage.callbackEvent += this.bindCallback;
-            BasePopup qQPanel = new BasePopup(885, 600);
-            qQPanel.addContentPage((System.Windows.Controls.UserControl)qqLoginPage);
-            qQPanel.closeEvent += closeQQ;
-            MainWindow.Instance.PopupGrid.Children.Add(qQPanel);
+            BasePopup qqPanel = new BasePopup(885, 600);
+            qqPanel.addContentPage(qqLoginPage);
+            qqPanel.closeEvent += closeQQ;
+            MainWindow.Instance.PopupGrid.Children.Add(qqPanel);
         }
 
         public static void closeQQ(object sender, EventArgs e)
         {
-            if ((e as EldaTia.PageClose).type.Equals("close"))
+            if ((e as PageClose).type.Equals("close"))
             {
                 MainWindow.Instance.PopupGrid.Children.Remove((System.Windows.Controls.UserControl)sender);
             }
@@ -512,7 +512,6 @@ namespace EldaTia
 
         private void processSend(object sender, DoWorkEventArgs e)
         {
-            var temp = e.Argument as List<object>;
             e.Result = UserDataAPI.Instance.sendCheckMail();
 
         }

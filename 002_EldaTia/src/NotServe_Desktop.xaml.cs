@@ -27,7 +27,7 @@ namespace EldaTia
                 baseParent = System.Windows.LogicalTreeHelper.GetParent(baseParent);
             }
 
-            xx.Content += ((BasePopup)baseParent).getTitle();
+            message.Content += ((BasePopup)baseParent).getTitle();
 
         }
     }

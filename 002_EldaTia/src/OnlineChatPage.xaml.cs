@@ -68,20 +68,20 @@ namespace EldaTia
             
             MyTimer.Tick += (ss, argss) =>
             {
-                if (this.webb.Source == null)
+                if (this.webBrowser.Source == null)
                 {
                     return;
                 }
 
                 if (first)
                 {
-                    HideScriptErrors(webb, true);
+                    HideScriptErrors(webBrowser, true);
                     // CheckClose is created in RunWorkerCompleted, which also sets Source. Source
                     // is null until then, so this line is never reached before CheckClose exists.
                     CheckClose.Start();
                 }
 
-                if (this.webb.Source.AbsolutePath.Contains("chatbox"))
+                if (this.webBrowser.Source.AbsolutePath.Contains("chatbox"))
                 {
                     RemoveElement("top_close");
                     RemoveElement("adLeftBotm");
@@ -94,7 +94,7 @@ namespace EldaTia
                     timer.Tick += (s, args) => {
                         try
                         {
-                            if (this.webb.Source == null || !this.IsLoaded)
+                            if (this.webBrowser.Source == null || !this.IsLoaded)
                             {
                                 timer.Stop();
                                 return;
@@ -103,8 +103,8 @@ namespace EldaTia
                             RemoveElement("adLeftBotm");
                             RemoveElement("top_close");
 
-                            string headerBoxStr = ((mshtml.HTMLDocument)webb.Document).getElementById("headerBox").innerText;
-                            mshtml.IHTMLElement content = ((mshtml.HTMLDocument)webb.Document).getElementById("feedContent");
+                            string headerBoxStr = ((mshtml.HTMLDocument)webBrowser.Document).getElementById("headerBox").innerText;
+                            mshtml.IHTMLElement content = ((mshtml.HTMLDocument)webBrowser.Document).getElementById("feedContent");
                             // If headerBox has no text and feedContent is missing, the chat did
                             // not load, so the same URL is reloaded. If headerBox itself is
                             // missing, the innerText access throws and the outer catch skips this
@@ -113,7 +113,7 @@ namespace EldaTia
                             {
                                 if (content == null)
                                 {
-                                    this.webb.Navigate(this.webb.Source);
+                                    this.webBrowser.Navigate(this.webBrowser.Source);
                                 }
                             }
                             else
@@ -132,7 +132,7 @@ namespace EldaTia
                                     // When the last paragraph reads exactly "pcinfo", the info is
                                     // posted again. This repeats every 1.5 s for as long as that
                                     // paragraph stays last.
-                                    if (((mshtml.HTMLDocument)webb.Document).getElementsByTagName("p").Cast<mshtml.IHTMLElement>().Last().innerText == "pcinfo")
+                                    if (((mshtml.HTMLDocument)webBrowser.Document).getElementsByTagName("p").Cast<mshtml.IHTMLElement>().Last().innerText == "pcinfo")
                                     {
                                         this.SendUserInfo();
                                     }
@@ -180,35 +180,31 @@ namespace EldaTia
                 , RegUserPrefs.Instance.userEmail
                 );
 
-            var doc = this.webb.Document as mshtml.HTMLDocument;
-            dynamic ifm = (dynamic)doc.parentWindow.frames;
-            IHTMLDocument2 if_doc;
+            var doc = this.webBrowser.Document as mshtml.HTMLDocument;
+            dynamic frames = doc.parentWindow.frames;
+            IHTMLDocument2 frameDoc;
 
-            object tmp = 0;
+            object frameIndex = 0;
             // Frame 0 is written to unless its body already holds 10 or more characters. In that
             // case frame 1 is used instead.
-            if_doc = ((IHTMLWindow2)ifm.item(ref tmp)).document as IHTMLDocument2;
+            frameDoc = ((IHTMLWindow2)frames.item(ref frameIndex)).document as IHTMLDocument2;
 
-            if (if_doc.body.innerHTML != null && if_doc.body.innerHTML.Length >= 10)
+            if (frameDoc.body.innerHTML != null && frameDoc.body.innerHTML.Length >= 10)
             {
-                dynamic ifm2 = (dynamic)doc.parentWindow.frames;
-                IHTMLDocument2 if_doc2;
-
-                tmp = 1;
-                if_doc2 = ((IHTMLWindow2)ifm2.item(ref tmp)).document as IHTMLDocument2;
-                if_doc = if_doc2;
+                frameIndex = 1;
+                frameDoc = ((IHTMLWindow2)frames.item(ref frameIndex)).document as IHTMLDocument2;
             }
-            if_doc.body.innerHTML = PCinfoMsg + "(會員等級:" + RegUserPrefs.Instance.group + ")。";
+            frameDoc.body.innerHTML = PCinfoMsg + "(會員等級:" + RegUserPrefs.Instance.group + ")。";
 
             doc.getElementById("inputbox").innerHTML = PCinfoMsg + "(會員等級:" + RegUserPrefs.Instance.group + ")。";
-            ((mshtml.HTMLDocument)webb.Document).getElementById("enter").click();
+            ((mshtml.HTMLDocument)webBrowser.Document).getElementById("enter").click();
         }
 
         void RemoveElement(string id)
         {
             try
             {
-                mshtml.IHTMLDOMNode node = ((mshtml.HTMLDocument)webb.Document).getElementById(id) as mshtml.IHTMLDOMNode;
+                mshtml.IHTMLDOMNode node = ((mshtml.HTMLDocument)webBrowser.Document).getElementById(id) as mshtml.IHTMLDOMNode;
                 node.parentNode.removeChild(node);
 
                 dynamic l = node.parentNode.attributes;
@@ -245,11 +241,11 @@ namespace EldaTia
                 // group gets chatUrl1.
                 if (RegUserPrefs.Instance.group.ToLower() == "normal_user")
                 {
-                    this.webb.Source = new Uri(GamingWizardSettings.Constant.chatUrl2 + memo);
+                    this.webBrowser.Source = new Uri(GamingWizardSettings.Constant.chatUrl2 + memo);
                 }
                 else
                 {
-                    this.webb.Source = new Uri(GamingWizardSettings.Constant.chatUrl1 + memo);
+                    this.webBrowser.Source = new Uri(GamingWizardSettings.Constant.chatUrl1 + memo);
                 }
 
                 // CheckClose is created only once. When the page sets Source to null, the timer
@@ -260,7 +256,7 @@ namespace EldaTia
                     this.CheckClose = new DispatcherTimer();
                     this.CheckClose.Interval = TimeSpan.FromMilliseconds(500);
                     this.CheckClose.Tick += (s, args) => {
-                        if (this.webb.Source == null)
+                        if (this.webBrowser.Source == null)
                         {
                             this.CheckClose.Stop();
                             DependencyObject parent = this;
@@ -330,14 +326,14 @@ namespace EldaTia
                 // Local time, formatted as, for example, "2024/01/31 14:05:09".
                 postData["upload_at"] = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
 
-                Library.Driver myDriverLists = new Library.Driver();
+                Library.Driver driverList = new Library.Driver();
                 // The server list is fetched only when the local Driver yields no list. If that
                 // fetch fails, the empty local instance is kept.
-                if (myDriverLists.AllItems.Count == 0)
+                if (driverList.AllItems.Count == 0)
                 {
                     try
                     {
-                        myDriverLists = new Library.Driver(Constant.otaDomain, postData["serial_num"], postData["model"]);
+                        driverList = new Library.Driver(Constant.otaDomain, postData["serial_num"], postData["model"]);
                     }
                     catch { }
                 }
@@ -349,7 +345,7 @@ namespace EldaTia
                     // Adds this application as a "software" entry unless an item with the same
                     // title is already present. If the DisplayName lookup fails, the whole step is
                     // skipped.
-                    if (((IEnumerable<Driver.DriverItem>)myDriverLists.AllItems).Where(x => x.title == AppName).Count() == 0)
+                    if (driverList.AllItems.Where(x => x.title == AppName).Count() == 0)
                     {
                         var d = new Driver.DriverItem(new Driver.DriverBaseData()
                         {
@@ -366,7 +362,7 @@ namespace EldaTia
                             d.version_software = "unknow";
                         }
                     
-                        myDriverLists.AllItems.Add(d);
+                        driverList.AllItems.Add(d);
                     }
                 }
                 catch { }
@@ -385,7 +381,7 @@ namespace EldaTia
                             title = String.Format("{0}/{1}/{2}", hddRecord[0], hddRecord[4], hddRecord[5])
                         });
                         d.version_system = String.Format("{0}/{1}", hddRecord[6], hddRecord[7]);
-                        myDriverLists.AllItems.Add(d);
+                        driverList.AllItems.Add(d);
                     }
                 }
                 catch { }
@@ -401,7 +397,7 @@ namespace EldaTia
                         title = HardwareInfoCollect.Instance.getOSName()
                     });
                     d.version_system = HardwareInfoCollect.Instance.getOSArchitecture();
-                    myDriverLists.AllItems.Add(d);
+                    driverList.AllItems.Add(d);
 
                     softwareList = SoftwareInfoCollect.Instance.querySoftwareInfo();
                     foreach (var softwareRecord in softwareList)
@@ -412,7 +408,7 @@ namespace EldaTia
                             title = String.Format("{0}", softwareRecord[0])
                         });
                         d.version_system = softwareRecord[1];
-                        myDriverLists.AllItems.Add(d);
+                        driverList.AllItems.Add(d);
                     }
                 }
                 catch { }
@@ -421,7 +417,7 @@ namespace EldaTia
                 {
                     // If serialization fails, driver_data is left out and the upload still goes
                     // ahead.
-                    postData["driver_data"] = new JavaScriptSerializer().Serialize(myDriverLists.AllItems);
+                    postData["driver_data"] = new JavaScriptSerializer().Serialize(driverList.AllItems);
                 }
                 catch { }
 

@@ -55,7 +55,7 @@ namespace EldaTia
                     if (statusElement != null)
                     {
                         string status = statusElement.innerText;
-                        Console.WriteLine("Test status : " + status.ToString());
+                        Console.WriteLine("Test status : " + status);
                         timer.Stop();
                         if (status.Equals("true"))
                         {

@@ -176,7 +176,7 @@ namespace EldaTia
                     .ToString();
                 // An empty stored value skips decryption. Any other value can be decrypted only by
                 // the Windows user who encrypted it.
-                userPassword = Derypt(UserPrefs.GetValue(UserPasswordField, "")
+                userPassword = Decrypt(UserPrefs.GetValue(UserPasswordField, "")
                     .ToString());
                 userToken = UserPrefs.GetValue(UserTokenField, "")
                     .ToString();
@@ -285,7 +285,7 @@ namespace EldaTia
             key.SetValue(UserRealNameField, "");
             key.SetValue(UserAddressField, "");
             key.SetValue(UserPhoneField, "");
-            // An empty stored password makes Derypt return an empty string without calling
+            // An empty stored password makes Decrypt return an empty string without calling
             // Unprotect.
             key.SetValue(UserPasswordField, "");
             key.SetValue(UserTokenField, "");
@@ -343,7 +343,7 @@ namespace EldaTia
         /// Reverses Crypt. The entropy and scope must match Crypt exactly, or Unprotect throws a
         /// CryptographicException.
         /// </summary>
-        public static string Derypt(string text)
+        public static string Decrypt(string text)
         {
             if (text == "")
             {

@@ -34,7 +34,7 @@ namespace EldaTia
             // Logging starts on a background thread so the Loaded handler returns without waiting
             // on it.
             var worker = new BackgroundWorker();
-            worker.DoWork += (_sender, _e) => startAnalysisTool(_sender, _e);
+            worker.DoWork += startAnalysisTool;
             worker.RunWorkerAsync();
 
             baseParent = this;
@@ -60,12 +60,12 @@ namespace EldaTia
 
         private void KeyDownTextBox(object sender, KeyEventArgs e)
         {
-            int key = (int)e.Key;
-            // These are WPF Key values: D0–D9 (34–43), NumPad0–NumPad9 (74–83) and Back (2). Every
-            // other key is swallowed, including the decimal point and Delete.
-            if ((key >= 34 && key <= 43) ||
-                (key >= 74 && key <= 83) ||
-                (key == 2))
+            Key key = e.Key;
+            // Digits, number-pad digits and Back pass. Every other key is swallowed, including
+            // the decimal point and Delete.
+            if ((key >= Key.D0 && key <= Key.D9) ||
+                (key >= Key.NumPad0 && key <= Key.NumPad9) ||
+                (key == Key.Back))
             {
                 e.Handled = false;
             }
@@ -111,15 +111,15 @@ namespace EldaTia
             // Disabled so the test cannot be submitted twice while the worker runs.
             checkBtn.IsEnabled = false;
             Loading.Visibility = System.Windows.Visibility.Visible;
-            metaData["CPUScore"] = cpuBlock.Text.ToString();
-            metaData["GPUScore"] = gpuBlock.Text.ToString();
+            metaData["CPUScore"] = cpuBlock.Text;
+            metaData["GPUScore"] = gpuBlock.Text;
 
             // ItemName is rewritten in place, e.g. "X" with scores 1200 and 3400 becomes "X(
             // CPU:1200, GPU:3400 )".
             metaData["ItemName"] = string.Format("{0}( CPU:{1}, GPU:{2} )", metaData["ItemName"], metaData["CPUScore"], metaData["GPUScore"]);
 
             var worker = new BackgroundWorker();
-            worker.DoWork += (_sender, _e) => finishTestWorker(_sender, _e);
+            worker.DoWork += finishTestWorker;
             worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(uploadDone);
             worker.RunWorkerAsync();
         }

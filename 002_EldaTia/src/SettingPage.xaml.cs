@@ -49,7 +49,7 @@ namespace EldaTia
             {
                 // An empty or missing Run value counts as off. Any failure reading it disables
                 // the checkbox instead.
-                autolaunch.IsChecked = (startup.GetValue(Constant.AppKeyName) ?? "").ToString() == "" ? false : true;
+                autolaunch.IsChecked = (startup.GetValue(Constant.AppKeyName) ?? "").ToString() != "";
             }
             catch
             {

@@ -38,7 +38,7 @@ namespace EldaTia
             GPUGraph.Data = Geometry.Parse(GPUstart);
         }
 
-        private String PaintGraph(float[] Ary)
+        private String PaintGraph(float[] temperatures)
         {
             int numX = 0;
             int numY = 0;
@@ -46,20 +46,19 @@ namespace EldaTia
             // The width is 401 pixels plus a 5-pixel left inset, inside the 411-pixel canvas.
             float rangeX = 401;
             // 1.75 pixels per degree maps 0 to 120 degrees onto 210 pixels, with 120 at the top.
-            float rangeY = (float)1.75;
+            float rangeY = 1.75f;
 
             StringBuilder graph = new StringBuilder();
 
             graph.Append("M");
-            if (Ary.Count() > 1)
+            if (temperatures.Count() > 1)
             {
                 // Points are spread evenly so the last lands at x 406; for 121 samples the step is
                 // about 3.34.
-                rangeX = 401f / (Ary.Count() - 1);
+                rangeX = 401f / (temperatures.Count() - 1);
             }
-            foreach (var item in Ary)
+            foreach (float temp in temperatures)
             {
-                float temp = item;
                 if (temp >= 0 && temp <= 120)//当温度值在0~120范围内时，输出曲线
                 {
                     // Example: 60 degrees gives y = (int)(1.75 * 60) = 105.
